@@ -1,0 +1,125 @@
+using Intel.Tools.DeviceManager;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Intel.Deployment.Bootstrapper
+{
+    internal class MupMapping
+    {
+        public bool OSNT { get; set; }
+        public string OSArchitecture { get; set; }
+        public System.Version OSVersion { get; set; }
+        public OSProductType OSProductType { get; set; }
+        public string OSFolder { get; set; }
+        public string Destination { get; set; }
+
+        /// <summary>
+        /// Builds one mapping from "MupMapping" and from each "MupMapping_0", "MupMapping_1", and
+        /// so on. Each Destination becomes &lt;destination&gt;\production\&lt;OS folder&gt;.
+        /// </summary>
+        public static List<MupMapping> GetAll(System.IO.Folder destination)
+        {
+            List<MupMapping> array = new List<MupMapping>();
+            List<string> list = BA.Current.Bundle.GetStringIndexedList("MupMapping");
+            foreach (var current in list)
+            {
+                MupMapping current2 = MupMapping.FromMupMappingVariable(current);
+                current2.Destination = System.IO.Path.Combine(new string[]
+        {
+          destination.FullName,
+          "production",
+          current2.Destination
+        });
+                array.Add(current2);
+            }
+            return array;
+        }
+
+        /// <summary>
+        /// Expects exactly six ';'-separated fields: OS type, architecture, version, product type
+        /// and two folder parts. Any failure is rethrown with the raw value attached as the inner
+        /// exception.
+        /// </summary>
+        public static MupMapping FromMupMappingVariable(string variableValue)
+        {
+            MupMapping mupMapping;
+            try
+            {
+                mupMapping = new MupMapping();
+                string[] array = (
+                    from str in variableValue.Split(new char[]
+          {
+            ';'
+          })
+                    select str.Trim()).ToArray<string>();
+
+                // This fires for too many fields as well as too few, so a stray ';' rejects the
+                // entry.
+                if (array.Length != 6) {
+                    throw new System.Exception("Too few arguments.");
+                }
+
+                string osType = array[0];
+                string osArchitecture = array[1];
+                string osVersion = array[2];
+                string productType = array[3];
+                if (string.IsNullOrEmpty(osArchitecture) || string.IsNullOrEmpty(osVersion))
+                {
+                    throw new System.Exception("The OS information is missing.");
+                }
+                // Any OS type other than "NT" (case-insensitive), including empty, gives false. It
+                // never throws.
+                mupMapping.OSNT = string.Equals(osType, "NT", System.StringComparison.InvariantCultureIgnoreCase);
+                mupMapping.OSArchitecture = osArchitecture;
+                // Throws for anything System.Version cannot parse. A single number such as "6"
+                // needs at least major.minor, e.g. "6.1".
+                mupMapping.OSVersion = new System.Version(osVersion);
+                mupMapping.OSProductType = MupMapping.GetProductType(productType);
+                // Split never yields null, so both parts are at least empty. Empty parts give "-",
+                // and "a-" is only two characters, so both are rejected by the length check below.
+                mupMapping.OSFolder = string.Format("{0}-{1}", array[4] ?? string.Empty, array[5] ?? string.Empty);
+                mupMapping.Destination = mupMapping.OSFolder;
+                if (mupMapping.Destination.Length < 3)
+                {
+                    throw new System.Exception("The destination folder arguments are missing.");
+                }
+            }
+            catch (System.Exception ex)
+            {
+                throw new System.Exception(string.Format("Incorrectly formed MUP mapping: '{0}'", variableValue), ex);
+            }
+            return mupMapping;
+        }
+
+        /// <summary>
+        /// Numeric text is cast directly even when no named member has that value. Names are
+        /// matched case-insensitively. Blank text or an unknown name yields the default value; an
+        /// unknown name is also logged.
+        /// </summary>
+        private static OSProductType GetProductType(string value)
+        {
+            OSProductType oSProductType = default(OSProductType);
+            if (!System.String.IsNullOrWhiteSpace(value))
+            {
+                int num;
+                if (int.TryParse(value, out num))
+                {
+                    oSProductType = (OSProductType)num;
+                }
+                else
+                {
+                    try
+                    {
+                        oSProductType = (OSProductType)System.Enum.Parse(typeof(OSProductType), value, true);
+                    }
+                    catch (System.Exception ex)
+                    {
+                        Log.WriteException(ex);
+                    }
+                }
+            }
+            return oSProductType;
+        }
+    }
+}
