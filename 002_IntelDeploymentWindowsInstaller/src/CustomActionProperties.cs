@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using Microsoft.Deployment.WindowsInstaller;
-using Intel.Deployment.WindowsInstaller.DriverInstall;
 
 
 

@@ -33,7 +33,7 @@ namespace Intel.Deployment.WindowsInstaller
             UpgradeInstallAction = (UpgradeInstallActionBehavior)(bitmask & (0xFUL << 28));
             UpgradeUninstallAction=(UpgradeUninstallActionBehavior)(bitmask&(0xFUL << 32));
             RepairAction         = (RepairActionBehavior)        (bitmask & (0xFUL << 36));
-            Reporting            = (ReportingBehavior)           (bitmask & (0xFUL << 44));
+            Reporting            = (ReportingBehavior)           (bitmask & (0xFUL << 40));
         }
 
         public bool Vital { get; set; }

@@ -379,7 +379,7 @@ namespace Intel.Deployment.WindowsInstaller {
             var action = CustomActionProperties.GetAction(CustomActionProperties.GetExecutionContext(Context.Session));
 
             if (action == ExecutionContext.Install || action == ExecutionContext.Modify) {
-                if (CustomSetupBehavior.InstallAction == InstallActionBehavior.Execute) {
+                if (CustomSetupBehavior.InstallAction == InstallActionBehavior.Install) {
                     return Component.IsInstallRequested;
                 }
             } else if (action == ExecutionContext.UpgradeInstall) {
@@ -387,7 +387,7 @@ namespace Intel.Deployment.WindowsInstaller {
                     return Component.IsInstallRequested;
                 }
             } else if (action == ExecutionContext.Repair) {
-                if (CustomSetupBehavior.RepairAction == InstallActionBehavior.Execute) {
+                if (CustomSetupBehavior.RepairAction == RepairActionBehavior.Install) {
                     return Component.IsRepairRequested;
                 }
             }
@@ -404,11 +404,11 @@ namespace Intel.Deployment.WindowsInstaller {
             var sequence = CustomActionProperties.GetSequence(executionContext);
 
             if (action == ExecutionContext.Uninstall || action == ExecutionContext.Modify) {
-                if (CustomSetupBehavior.UninstallAction == UninstallActionBehavior.Execute) {
+                if (CustomSetupBehavior.UninstallAction == UninstallActionBehavior.Uninstall) {
                     return Component.IsUninstallRequested;
                 }
             } else if (action == ExecutionContext.UpgradeUninstall) {
-                if (CustomSetupBehavior.UpgradeUninstallAction == UpgradeUninstallActionBehavior.Execute) {
+                if (CustomSetupBehavior.UpgradeUninstallAction == UpgradeUninstallActionBehavior.Uninstall) {
                     return Component.IsUninstallRequested;
                 }
             }

@@ -154,5 +154,13 @@ namespace Intel.Deployment.WindowsInstaller
 		UpgradeInstall			= Upgrade | Install,
 		/// <summary>Doing an Upgrade Uninstall</summary>
 		UpgradeUninstall		= Upgrade | Uninstall,
+		/// <summary>Mask of the sequence bits</summary>
+		Sequence				= Immediate | Deferred | Rollback | Commit,
+		/// <summary>Mask of the action bits</summary>
+		Action					= Install | Modify | Repair | Uninstall,
+		/// <summary>Mask of the upgrade state bits</summary>
+		UpgradeState			= Upgrade,
+		/// <summary>Mask of the elevation bits, clear of the others</summary>
+		Elevation				= 0x0000000000000E00,
 	}
 }
