@@ -40,5 +40,115 @@ namespace Intel.Deployment.Tests
                 Assert.Equal(2, MediaTable.GetTable(db).Count());
             }
         }
+
+        [Fact]
+        public void DriverRows_NeedExactlyOneSetupBehaviour()
+        {
+            using (var none = new TestPackage("Driver.netdrv|f_inf|c_drv|1|||"))
+            using (var db = new Database(none.Path_))
+            {
+                Assert.Throws<InstallerException>(() => DriverTable.GetTable(db));
+            }
+            using (var two = new TestPackage("Driver.netdrv|f_inf|c_drv|1|14020|128||"))
+            using (var db = new Database(two.Path_))
+            {
+                Assert.Throws<InstallerException>(() => DriverTable.GetTable(db));
+            }
+        }
+
+        [Fact]
+        public void PackageProperties_AndLookups()
+        {
+            using (var package = new TestPackage())
+            {
+                using (var db = new Database(package.Path_))
+                {
+                    Assert.Equal("Test Driver", db.GetProperty("ProductName"));
+                    Assert.Null(db.GetProperty("Missing"));
+                    Assert.Equal(TestPackage.ProductCode, db.GetProductCode());
+                    Assert.Equal(TestPackage.UpgradeCode, db.GetUpgradeCode());
+                    Assert.Equal("netdrv.sys", db.GetStringValue("File", "FileName", "`File`='f_sys'"));
+                    Assert.Null(db.GetStringValue("File", "FileName", "`File`='none'"));
+
+                    var cabinet = Path.Combine(package.Folder, "copy.cab");
+                    db.GetStreamValue("_Streams", "Data", "Name='Data1.cab'", cabinet);
+                    Assert.Equal(File.ReadAllBytes(Path.Combine(package.Folder, "Data1.cab")), File.ReadAllBytes(cabinet));
+                }
+
+                var context = MsiDatabaseQueryContext.FromFilepath(package.Path_);
+                Assert.Equal(TestPackage.ProductCode, context.Database.GetProductCode());
+                context.Database.Dispose();
+                Assert.Null(MsiDatabaseQueryContext.FromFilepath(Path.Combine(package.Folder, "missing.msi")));
+                Assert.Null(MsiDatabaseQueryContext.FromFilepath(Path.Combine(package.Folder, "cab", "f_inf")));
+            }
+        }
+
+        [Fact]
+        public void ProductCodeLookup_ReadsTheUninstallKeys()
+        {
+            var productCode = "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}";
+            var uninstall = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\";
+            using (var package = new TestPackage(productCode: productCode))
+            {
+                try
+                {
+                    Assert.Null(MsiDatabaseQueryContext.FromProductCode(productCode));
+                    // Found by a scan of every Uninstall key when the product's own key is missing.
+                    using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(uninstall + "Other" + productCode))
+                    {
+                        key.SetValue("InstallSource", package.Folder);
+                    }
+                    var scanned = MsiDatabaseQueryContext.FromProductCode(productCode);
+                    Assert.Equal(productCode, scanned.Database.GetProductCode());
+                    scanned.Database.Dispose();
+                    Assert.Null(MsiDatabaseQueryContext.FromProductCodeExact(productCode));
+
+                    using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(uninstall + productCode))
+                    {
+                        key.SetValue("InstallSource", package.Folder);
+                    }
+                    var exact = MsiDatabaseQueryContext.FromProductCodeExact(productCode);
+                    Assert.Equal(productCode, exact.Database.GetProductCode());
+                    exact.Database.Dispose();
+                    Assert.Null(MsiDatabaseQueryContext.FromProductCode("not a guid"));
+                }
+                finally
+                {
+                    Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(uninstall + productCode, false);
+                    Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(uninstall + "Other" + productCode, false);
+                }
+            }
+        }
+
+        [Fact]
+        public void MediaCabinet_ExtractsEveryFileOrChosenRows()
+        {
+            using (var package = new TestPackage())
+            using (var db = new Database(package.Path_))
+            {
+                var files = FileTable.GetTable(db);
+                var cabinet = files["f_inf"].Media.MediaCabinet;
+                Assert.Equal(Path.Combine(Path.GetTempPath(), TestPackage.ProductCode + "-Data1.cab"), cabinet.ExtractedFullPath);
+                try
+                {
+                    files["f_sys"].Extract();
+                    Assert.Equal("driver binary", File.ReadAllText(files["f_sys"].ExtractPath));
+                    Assert.False(File.Exists(files["f_inf"].ExtractPath));
+
+                    var progress = 0;
+                    cabinet.ExtractFiles((sender, e) => progress++);
+                    Assert.True(progress > 0);
+                    Assert.Equal(TestPackage.InfText, File.ReadAllText(files["f_inf"].ExtractPath));
+                    Assert.Equal("read me", File.ReadAllText(files["f_readme"].ExtractPath));
+                    Assert.True(File.Exists(cabinet.ExtractedFullPath));
+                }
+                finally
+                {
+                    cabinet.Dispose();
+                }
+                Assert.False(File.Exists(cabinet.ExtractedFullPath));
+                Assert.False(Directory.Exists(cabinet.ExtractedContentsFullPath));
+            }
+        }
     }
 }
