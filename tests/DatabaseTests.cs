@@ -32,9 +32,9 @@ namespace Intel.Deployment.Tests
 
                 var directories = DirectoryTable.GetTable(db);
                 Assert.Equal("TARGETDIR", directories.DirectoryTree.Value.Id);
-                Assert.Equal("INSTALLDIR", directories.DirectoryTree.Single().Value.Id);
-                Assert.Equal("DRVDIR", directories.DirectoryTree.Single().Single().Value.Id);
-                Assert.Equal(Path.Combine("Drivers", "NetDrv"), directories["DRVDIR"].GetRelativePathFrom(directories["TARGETDIR"]));
+                Assert.Equal("ProgramFilesFolder", directories.DirectoryTree.Single().Value.Id);
+                Assert.Equal("DRVDIR", directories.DirectoryTree.Single().Single().Single().Value.Id);
+                Assert.Equal(Path.Combine("Drivers", "NetDrv"), directories["DRVDIR"].GetRelativePathFrom(directories["ProgramFilesFolder"]));
 
                 Assert.Equal(RegistryRoot.LocalMachine, RegistryTable.GetTable(db)["regSDFTracking"].Root);
                 Assert.Equal(2, MediaTable.GetTable(db).Count());
@@ -44,12 +44,12 @@ namespace Intel.Deployment.Tests
         [Fact]
         public void DriverRows_NeedExactlyOneSetupBehaviour()
         {
-            using (var none = new TestPackage("Driver.netdrv|f_inf|c_drv|1|||"))
+            using (var none = new TestPackage("Driver.netdrv,f_inf,c_drv,1,,,"))
             using (var db = new Database(none.Path_))
             {
                 Assert.Throws<InstallerException>(() => DriverTable.GetTable(db));
             }
-            using (var two = new TestPackage("Driver.netdrv|f_inf|c_drv|1|14020|128||"))
+            using (var two = new TestPackage("Driver.netdrv,f_inf,c_drv,1,14020,128,"))
             using (var db = new Database(two.Path_))
             {
                 Assert.Throws<InstallerException>(() => DriverTable.GetTable(db));

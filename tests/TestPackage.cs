@@ -54,7 +54,8 @@ namespace Intel.Deployment.Tests
                 Insert(db, "Property", "UpgradeCode", UpgradeCode);
                 Insert(db, "Property", "ProductName", "Test Driver");
                 Insert(db, "Directory", "TARGETDIR", null, "SourceDir");
-                Insert(db, "Directory", "INSTALLDIR", "TARGETDIR", "INSTDIR|Drivers");
+                Insert(db, "Directory", "ProgramFilesFolder", "TARGETDIR", ".");
+                Insert(db, "Directory", "INSTALLDIR", "ProgramFilesFolder", "INSTDIR|Drivers");
                 Insert(db, "Directory", "DRVDIR", "INSTALLDIR", "NetDrv");
                 Insert(db, "Component", "c_drv", "{11111111-2222-3333-4444-555555555555}", "DRVDIR", 0, null, "f_inf");
                 Insert(db, "Component", "c_doc", "{21111111-2222-3333-4444-555555555555}", "INSTALLDIR", 0, null, "f_readme");
@@ -69,9 +70,9 @@ namespace Intel.Deployment.Tests
                 Insert(db, "Registry", "Registry.netdrv", 2, @"Software\Test\SDF\Drivers\netdrv", null, null, "c_drv");
                 Insert(db, "Registry", "Registry.netdrv.Products", 2, @"Software\Test\SDF\Drivers\netdrv", "Products", "[~]", "c_drv");
                 Insert(db, "Registry", "regOther", 2, @"Software\Test\Other", "x", "1", "c_doc");
-                foreach (var row in (driverRows ?? "Driver.netdrv|f_inf|c_drv|1|14020||").Split(';'))
+                foreach (var row in (driverRows ?? "Driver.netdrv,f_inf,c_drv,1,14020,,").Split(';'))
                 {
-                    var values = row.Split('|');
+                    var values = row.Split(',');
                     Insert(db, "Driver", values[0], values[1], values[2], Blank(values[3]), Blank(values[4]), Blank(values[5]), Blank(values[6]));
                 }
                 using (var view = db.OpenView("INSERT INTO `_Streams` (`Name`, `Data`) VALUES (?, ?)"))
