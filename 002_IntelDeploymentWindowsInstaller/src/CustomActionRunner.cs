@@ -445,8 +445,8 @@ namespace Intel.Deployment.WindowsInstaller
         }
 
         /// <summary>
-        /// Returns the custom action attribute name of the first stack frame if it has one,
-        /// otherwise that frame's method name; null on error.
+        /// Returns the custom action attribute name of the first stack frame outside the runner if
+        /// it has one, otherwise that frame's method name; null on error.
         /// </summary>
         protected static string StackTrace_GuessCustomActionName()
         {
@@ -454,10 +454,12 @@ namespace Intel.Deployment.WindowsInstaller
             {
                 var trace = new StackTrace();
                 var frames = trace.GetFrames();
-                // The loop returns on its first frame, so later frames are never examined.
+                // The loop returns on its first frame outside the runner, so later frames are
+                // never examined.
                 foreach (var frame in frames)
                 {
                     var m = frame.GetMethod();
+                    if (typeof(CustomActionRunner).IsAssignableFrom(m.DeclaringType)) continue;
                     // Only attributes with a non-blank name count, so an unnamed attribute falls
                     // back to the method name.
                     var attr = (m.GetCustomAttributes(typeof(CustomActionAttribute), inherit: true) as CustomActionAttribute[]).FirstOrDefault(a => !_String.IsNullOrWhiteSpace(a.Name));

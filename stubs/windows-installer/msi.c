@@ -754,7 +754,566 @@ UINT MsiCloseHandle(MSIHANDLE h)
     }
 }
 
-/* Sessions come in a later part; until then no handle is a session. */
+/* ---- sessions ---------------------------------------------------------------------------
+ * A plain install session: the package's Property table loaded into a property set, the run
+ * modes a host's part sets (Scheduled, Commit, Rollback to play a deferred, commit or rollback
+ * action), conditions, formatting, messages written to a log (the file MSI_STANDIN_LOG names,
+ * else stderr), directory target paths and component states. Nothing is installed. */
+
+typedef struct {
+    LibmsiDatabase *db;
+    GHashTable *properties;
+    GHashTable *target_paths;
+    GHashTable *requests;
+    guint32 modes;
+} Session;
+
 static void *session_of(MSIHANDLE h) { return get_handle(h, HANDLE_SESSION); }
-static char *session_resolve(void *session, const char *name) { return NULL; }
-static void session_free(void *session) { }
+
+static void session_free(void *object)
+{
+    Session *session = object;
+    g_object_unref(session->db);
+    g_hash_table_destroy(session->properties);
+    g_hash_table_destroy(session->target_paths);
+    g_hash_table_destroy(session->requests);
+    g_free(session);
+}
+
+static const char *property(Session *session, const char *name)
+{
+    const char *value = g_hash_table_lookup(session->properties, name);
+    return value ? value : "";
+}
+
+/* The first column of each row of a one-parameter query. */
+static char *query_value(Session *session, const char *sql, const char *parameter, guint column)
+{
+    LibmsiQuery *query = libmsi_query_new(session->db, sql, NULL);
+    LibmsiRecord *parameters = libmsi_record_new(1), *row = NULL;
+    char *value = NULL;
+    libmsi_record_set_string(parameters, 1, parameter);
+    if (query && libmsi_query_execute(query, parameters, NULL) && (row = libmsi_query_fetch(query, NULL)))
+        value = libmsi_record_is_null(row, column) ? NULL : libmsi_record_get_string(row, column);
+    if (row)
+        g_object_unref(row);
+    if (query)
+        g_object_unref(query);
+    g_object_unref(parameters);
+    return value;
+}
+
+/* The target name of a DefaultDir: "target:source" keeps the target, "short|long" the long name. */
+static char *default_dir_name(const char *default_dir)
+{
+    char **parts = g_strsplit(default_dir, ":", 2);
+    const char *bar = strchr(parts[0], '|');
+    char *name = g_strdup(bar ? bar + 1 : parts[0]);
+    g_strfreev(parts);
+    return name;
+}
+
+/* A directory's target path, with a trailing separator: a property of its name wins; TARGETDIR
+ * is otherwise a folder under the temp folder; a child adds its DefaultDir name to its parent's. */
+static char *target_path(Session *session, const char *directory, int depth)
+{
+    const char *set = g_hash_table_lookup(session->target_paths, directory);
+    const char *named = g_hash_table_lookup(session->properties, directory);
+    char *parent, *default_dir, *name, *path;
+    if (set)
+        return g_strdup(set);
+    if (named && *named)
+        return g_str_has_suffix(named, G_DIR_SEPARATOR_S) ? g_strdup(named) : g_strconcat(named, G_DIR_SEPARATOR_S, NULL);
+    if (depth > 64)
+        return NULL;
+    default_dir = query_value(session, "SELECT `DefaultDir`, `Directory_Parent` FROM `Directory` WHERE `Directory` = ?", directory, 1);
+    parent = query_value(session, "SELECT `Directory_Parent` FROM `Directory` WHERE `Directory` = ?", directory, 1);
+    if (!default_dir) {
+        g_free(parent);
+        return NULL;
+    }
+    if (!parent || !*parent || strcmp(parent, directory) == 0) {
+        path = g_build_filename(g_get_tmp_dir(), "TARGETDIR", G_DIR_SEPARATOR_S, NULL);
+    } else {
+        char *base = target_path(session, parent, depth + 1);
+        name = default_dir_name(default_dir);
+        path = !base ? NULL : strcmp(name, ".") == 0 ? g_strdup(base) : g_build_filename(base, name, G_DIR_SEPARATOR_S, NULL);
+        g_free(name);
+        g_free(base);
+    }
+    g_free(parent);
+    g_free(default_dir);
+    return path;
+}
+
+/* [#FileKey] and [!FileKey]: the file's target path. */
+static char *file_path(Session *session, const char *file)
+{
+    char *component = query_value(session, "SELECT `Component_` FROM `File` WHERE `File` = ?", file, 1);
+    char *file_name = query_value(session, "SELECT `FileName` FROM `File` WHERE `File` = ?", file, 1);
+    char *directory = component ? query_value(session, "SELECT `Directory_` FROM `Component` WHERE `Component` = ?", component, 1) : NULL;
+    char *base = directory ? target_path(session, directory, 0) : NULL;
+    char *name = file_name ? default_dir_name(file_name) : NULL;
+    char *path = base && name ? g_build_filename(base, name, NULL) : g_strdup("");
+    g_free(component);
+    g_free(file_name);
+    g_free(directory);
+    g_free(base);
+    g_free(name);
+    return path;
+}
+
+static char *session_resolve(void *object, const char *name)
+{
+    Session *session = object;
+    if (name[0] == '#' || name[0] == '!')
+        return file_path(session, name + 1);
+    if (name[0] == '\\' && name[1])
+        return g_strndup(name + 1, 1);
+    if (name[0] == '%')
+        return g_strdup(g_getenv(name + 1) ? g_getenv(name + 1) : "");
+    return g_strdup(property(session, name));
+}
+
+static void load_properties(Session *session)
+{
+    LibmsiQuery *query = libmsi_query_new(session->db, "SELECT `Property`, `Value` FROM `Property`", NULL);
+    LibmsiRecord *row;
+    if (!query)
+        return;
+    if (libmsi_query_execute(query, NULL, NULL)) {
+        while ((row = libmsi_query_fetch(query, NULL))) {
+            g_hash_table_insert(session->properties, libmsi_record_get_string(row, 1), libmsi_record_get_string(row, 2));
+            g_object_unref(row);
+        }
+    }
+    g_object_unref(query);
+}
+
+/* The package is a path, or "#n" for an open database handle. */
+UINT MsiOpenPackageExW(const WCHAR *package, UINT options, MSIHANDLE *h)
+{
+    GError *error = NULL;
+    char *path = to_utf8(package);
+    Session *session;
+    LibmsiDatabase *db;
+    if (!path || !h) {
+        g_free(path);
+        return ERROR_INVALID_PARAMETER;
+    }
+    if (path[0] == '#') {
+        Database *database = get_handle(atoi(path + 1), HANDLE_DATABASE);
+        if (!database) {
+            g_free(path);
+            return ERROR_INVALID_HANDLE;
+        }
+        db = g_object_ref(database->db);
+        g_free(path);
+        path = g_strdup(database->path);
+    } else {
+        if (!g_file_test(path, G_FILE_TEST_IS_REGULAR)) {
+            g_free(path);
+            return 1619; /* ERROR_INSTALL_PACKAGE_OPEN_FAILED */
+        }
+        db = libmsi_database_new(path, LIBMSI_DB_FLAGS_READONLY, NULL, &error);
+        if (!db) {
+            g_free(path);
+            return error_code(error, 1619);
+        }
+    }
+    session = g_new0(Session, 1);
+    session->db = db;
+    session->properties = g_hash_table_new_full(g_str_hash, g_str_equal, g_free, g_free);
+    session->target_paths = g_hash_table_new_full(g_str_hash, g_str_equal, g_free, g_free);
+    session->requests = g_hash_table_new_full(g_str_hash, g_str_equal, g_free, NULL);
+    load_properties(session);
+    g_hash_table_insert(session->properties, g_strdup("OriginalDatabase"), g_strdup(path));
+    g_hash_table_insert(session->properties, g_strdup("DATABASE"), path);
+    *h = new_handle(HANDLE_SESSION, session);
+    return ERROR_SUCCESS;
+}
+
+UINT MsiOpenPackageW(const WCHAR *package, MSIHANDLE *h)
+{
+    return MsiOpenPackageExW(package, 0, h);
+}
+
+MSIHANDLE MsiGetActiveDatabase(MSIHANDLE hInstall)
+{
+    Session *session = session_of(hInstall);
+    Database *database;
+    if (!session)
+        return 0;
+    database = g_new0(Database, 1);
+    database->db = g_object_ref(session->db);
+    database->path = g_strdup(property(session, "DATABASE"));
+    return new_handle(HANDLE_DATABASE, database);
+}
+
+UINT MsiGetPropertyW(MSIHANDLE hInstall, const WCHAR *name, WCHAR *buffer, UINT *cch)
+{
+    Session *session = session_of(hInstall);
+    char *key = to_utf8(name);
+    UINT result;
+    if (!session) {
+        g_free(key);
+        return ERROR_INVALID_HANDLE;
+    }
+    result = copy_out(g_strdup(key ? property(session, key) : ""), buffer, cch);
+    g_free(key);
+    return result;
+}
+
+/* An empty value removes the property. */
+UINT MsiSetPropertyW(MSIHANDLE hInstall, const WCHAR *name, const WCHAR *value)
+{
+    Session *session = session_of(hInstall);
+    char *key = to_utf8(name), *text = to_utf8(value);
+    if (!session || !key || !*key) {
+        g_free(key);
+        g_free(text);
+        return session ? ERROR_INVALID_PARAMETER : ERROR_INVALID_HANDLE;
+    }
+    if (text && *text) {
+        g_hash_table_insert(session->properties, key, text);
+    } else {
+        g_hash_table_remove(session->properties, key);
+        g_free(key);
+        g_free(text);
+    }
+    return ERROR_SUCCESS;
+}
+
+int MsiGetMode(MSIHANDLE hInstall, UINT mode)
+{
+    Session *session = session_of(hInstall);
+    return session && mode < 32 && (session->modes & (1u << mode));
+}
+
+/* Unlike Windows Installer, any mode can be set: the host's part plays deferred actions so. */
+UINT MsiSetMode(MSIHANDLE hInstall, UINT mode, int state)
+{
+    Session *session = session_of(hInstall);
+    if (!session)
+        return ERROR_INVALID_HANDLE;
+    if (mode >= 32)
+        return ERROR_INVALID_PARAMETER;
+    if (state)
+        session->modes |= 1u << mode;
+    else
+        session->modes &= ~(1u << mode);
+    return ERROR_SUCCESS;
+}
+
+/* ---- conditions ---------------------------------------------------------------------------
+ * The condition forms the deployment code uses: property names (true when set), integers and
+ * quoted strings, NOT, AND, OR, parentheses, and the comparisons = <> < > <= >=, each with a ~
+ * in front for a case-insensitive comparison. */
+
+typedef struct {
+    Session *session;
+    const char *p;
+    gboolean error;
+} Parser;
+
+typedef struct {
+    char *text;
+    gboolean is_literal_string;
+    gboolean is_integer_literal;
+} Value;
+
+static void skip_spaces(Parser *parser)
+{
+    while (*parser->p == ' ' || *parser->p == '\t')
+        parser->p++;
+}
+
+static gboolean keyword(Parser *parser, const char *word)
+{
+    gsize length = strlen(word);
+    skip_spaces(parser);
+    if (g_ascii_strncasecmp(parser->p, word, length) == 0 && !g_ascii_isalnum(parser->p[length]) && parser->p[length] != '_' && parser->p[length] != '.') {
+        parser->p += length;
+        return TRUE;
+    }
+    return FALSE;
+}
+
+static gboolean parse_or(Parser *parser);
+
+/* A property is true when set; an integer when not 0; a string when not empty. */
+static gboolean value_truth(Value *value)
+{
+    return value->text && *value->text && !(value->is_integer_literal && atol(value->text) == 0);
+}
+
+static Value parse_value(Parser *parser)
+{
+    Value value = { NULL, FALSE, FALSE };
+    const char *start;
+    skip_spaces(parser);
+    start = parser->p;
+    if (*parser->p == '"') {
+        const char *end = strchr(parser->p + 1, '"');
+        if (!end) {
+            parser->error = TRUE;
+            return value;
+        }
+        value.text = g_strndup(parser->p + 1, end - parser->p - 1);
+        value.is_literal_string = TRUE;
+        parser->p = end + 1;
+    } else if (*parser->p == '-' || g_ascii_isdigit(*parser->p)) {
+        parser->p++;
+        while (g_ascii_isdigit(*parser->p))
+            parser->p++;
+        value.text = g_strndup(start, parser->p - start);
+        value.is_integer_literal = TRUE;
+    } else if (g_ascii_isalpha(*parser->p) || *parser->p == '_' || *parser->p == '%') {
+        gboolean environment = *parser->p == '%';
+        char *name;
+        if (environment)
+            parser->p++;
+        start = parser->p;
+        while (g_ascii_isalnum(*parser->p) || *parser->p == '_' || *parser->p == '.')
+            parser->p++;
+        name = g_strndup(start, parser->p - start);
+        value.text = g_strdup(environment ? (g_getenv(name) ? g_getenv(name) : "") : property(parser->session, name));
+        g_free(name);
+    } else {
+        parser->error = TRUE;
+    }
+    return value;
+}
+
+static gboolean integer_of(const char *text, long *number)
+{
+    char *end;
+    if (!text || !*text)
+        return FALSE;
+    *number = strtol(text, &end, 10);
+    return *end == 0;
+}
+
+static gboolean parse_comparison(Parser *parser)
+{
+    static const char *operators[] = { "<>", "<=", ">=", "=", "<", ">" };
+    Value left, right;
+    gboolean insensitive = FALSE, result;
+    const char *operator = NULL;
+    long a, b;
+    int order;
+    skip_spaces(parser);
+    if (*parser->p == '(') {
+        parser->p++;
+        result = parse_or(parser);
+        skip_spaces(parser);
+        if (*parser->p != ')')
+            parser->error = TRUE;
+        else
+            parser->p++;
+        return result;
+    }
+    left = parse_value(parser);
+    skip_spaces(parser);
+    if (*parser->p == '~') {
+        insensitive = TRUE;
+        parser->p++;
+    }
+    for (gsize i = 0; i < G_N_ELEMENTS(operators); i++) {
+        if (strncmp(parser->p, operators[i], strlen(operators[i])) == 0) {
+            operator = operators[i];
+            parser->p += strlen(operator);
+            break;
+        }
+    }
+    if (!operator) {
+        if (insensitive)
+            parser->error = TRUE;
+        result = value_truth(&left);
+        g_free(left.text);
+        return result;
+    }
+    right = parse_value(parser);
+    if (!left.text || !right.text) {
+        parser->error = TRUE;
+        order = 0;
+    } else if (!left.is_literal_string && !right.is_literal_string && integer_of(left.text, &a) && integer_of(right.text, &b)) {
+        order = a < b ? -1 : a > b;
+    } else {
+        order = insensitive ? g_ascii_strcasecmp(left.text, right.text) : strcmp(left.text, right.text);
+    }
+    g_free(left.text);
+    g_free(right.text);
+    if (strcmp(operator, "=") == 0) return order == 0;
+    if (strcmp(operator, "<>") == 0) return order != 0;
+    if (strcmp(operator, "<") == 0) return order < 0;
+    if (strcmp(operator, ">") == 0) return order > 0;
+    if (strcmp(operator, "<=") == 0) return order <= 0;
+    return order >= 0;
+}
+
+static gboolean parse_not(Parser *parser)
+{
+    if (keyword(parser, "NOT"))
+        return !parse_not(parser);
+    return parse_comparison(parser);
+}
+
+static gboolean parse_and(Parser *parser)
+{
+    gboolean result = parse_not(parser);
+    while (keyword(parser, "AND")) {
+        gboolean right = parse_not(parser);
+        result = result && right;
+    }
+    return result;
+}
+
+static gboolean parse_or(Parser *parser)
+{
+    gboolean result = parse_and(parser);
+    while (keyword(parser, "OR")) {
+        gboolean right = parse_and(parser);
+        result = result || right;
+    }
+    return result;
+}
+
+/* MSICONDITION: FALSE 0, TRUE 1, NONE 2 (empty condition), ERROR 3. */
+int MsiEvaluateConditionW(MSIHANDLE hInstall, const WCHAR *condition)
+{
+    Session *session = session_of(hInstall);
+    char *text = to_utf8(condition);
+    Parser parser;
+    gboolean result;
+    if (!session || !text) {
+        g_free(text);
+        return 3;
+    }
+    parser.session = session;
+    parser.p = text;
+    parser.error = FALSE;
+    skip_spaces(&parser);
+    if (!*parser.p) {
+        g_free(text);
+        return 2;
+    }
+    result = parse_or(&parser);
+    skip_spaces(&parser);
+    if (*parser.p)
+        parser.error = TRUE;
+    g_free(text);
+    return parser.error ? 3 : result ? 1 : 0;
+}
+
+/* ---- messages, target paths, component states --------------------------------------------- */
+
+int MsiProcessMessage(MSIHANDLE hInstall, UINT type, MSIHANDLE hRecord)
+{
+    static const char *names[] = { "FatalExit", "Error", "Warning", "User", "Info", "FilesInUse", "ResolveSource",
+                                   "OutOfDiskSpace", "ActionStart", "ActionData", "Progress", "CommonData" };
+    Session *session = session_of(hInstall);
+    Record *record = get_handle(hRecord, HANDLE_RECORD);
+    UINT kind = type >> 24;
+    const char *path = g_getenv("MSI_STANDIN_LOG");
+    FILE *log;
+    char *text;
+    if (!session || !record)
+        return -1;
+    text = format_template(record, session_resolve, session);
+    log = path && *path ? fopen(path, "a") : stderr;
+    if (log) {
+        fprintf(log, "%s: %s\n", kind < G_N_ELEMENTS(names) ? names[kind] : "Message", text);
+        if (log != stderr)
+            fclose(log);
+        else
+            fflush(log);
+    }
+    g_free(text);
+    return 1; /* IDOK */
+}
+
+UINT MsiGetTargetPathW(MSIHANDLE hInstall, const WCHAR *folder, WCHAR *buffer, UINT *cch)
+{
+    Session *session = session_of(hInstall);
+    char *name = to_utf8(folder), *path;
+    if (!session) {
+        g_free(name);
+        return ERROR_INVALID_HANDLE;
+    }
+    path = name ? target_path(session, name, 0) : NULL;
+    g_free(name);
+    return path ? copy_out(path, buffer, cch) : 1606; /* ERROR_INVALID_DIRECTORY */
+}
+
+UINT MsiSetTargetPathW(MSIHANDLE hInstall, const WCHAR *folder, const WCHAR *path)
+{
+    Session *session = session_of(hInstall);
+    char *name = to_utf8(folder), *value = to_utf8(path), *current;
+    if (!session) {
+        g_free(name);
+        g_free(value);
+        return ERROR_INVALID_HANDLE;
+    }
+    current = name ? target_path(session, name, 0) : NULL;
+    if (!current || !value || !*value) {
+        g_free(current);
+        g_free(name);
+        g_free(value);
+        return current ? ERROR_INVALID_PARAMETER : 1606;
+    }
+    g_free(current);
+    if (!g_str_has_suffix(value, G_DIR_SEPARATOR_S) && !g_str_has_suffix(value, "\\")) {
+        char *with = g_strconcat(value, G_DIR_SEPARATOR_S, NULL);
+        g_free(value);
+        value = with;
+    }
+    g_hash_table_insert(session->target_paths, name, value);
+    return ERROR_SUCCESS;
+}
+
+static gboolean component_exists(Session *session, const char *component)
+{
+    char *found = query_value(session, "SELECT `Component` FROM `Component` WHERE `Component` = ?", component, 1);
+    g_free(found);
+    return found != NULL;
+}
+
+/* Installed: Local (3) when the package counts as installed, else Absent (2). Action: what was
+ * requested, else Unknown (-1). */
+UINT MsiGetComponentStateW(MSIHANDLE hInstall, const WCHAR *component, int *installed, int *action)
+{
+    Session *session = session_of(hInstall);
+    char *name = to_utf8(component);
+    gpointer requested;
+    if (!session) {
+        g_free(name);
+        return ERROR_INVALID_HANDLE;
+    }
+    if (!name || !component_exists(session, name)) {
+        g_free(name);
+        return 1607; /* ERROR_UNKNOWN_COMPONENT */
+    }
+    if (installed)
+        *installed = *property(session, "Installed") ? 3 : 2;
+    if (action)
+        *action = g_hash_table_lookup_extended(session->requests, name, NULL, &requested) ? GPOINTER_TO_INT(requested) : -1;
+    g_free(name);
+    return ERROR_SUCCESS;
+}
+
+UINT MsiSetComponentStateW(MSIHANDLE hInstall, const WCHAR *component, int state)
+{
+    Session *session = session_of(hInstall);
+    char *name = to_utf8(component);
+    if (!session) {
+        g_free(name);
+        return ERROR_INVALID_HANDLE;
+    }
+    if (!name || !component_exists(session, name)) {
+        g_free(name);
+        return 1607;
+    }
+    g_hash_table_insert(session->requests, name, GINT_TO_POINTER(state));
+    return ERROR_SUCCESS;
+}
