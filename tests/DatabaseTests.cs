@@ -129,6 +129,10 @@ namespace Intel.Deployment.Tests
                 var files = FileTable.GetTable(db);
                 var cabinet = files["f_inf"].Media.MediaCabinet;
                 Assert.Equal(Path.Combine(Path.GetTempPath(), TestPackage.ProductCode + "-Data1.cab"), cabinet.ExtractedFullPath);
+                if (Directory.Exists(cabinet.ExtractedContentsFullPath))
+                {
+                    Directory.Delete(cabinet.ExtractedContentsFullPath, true);
+                }
                 try
                 {
                     files["f_sys"].Extract();

@@ -69,6 +69,8 @@ namespace Intel.Deployment.Tests
                 Insert(db, "Registry", "regSDFTracking_Drivers", 2, @"Software\Test\SDF\Drivers", null, null, "c_drv");
                 Insert(db, "Registry", "Registry.netdrv", 2, @"Software\Test\SDF\Drivers\netdrv", null, null, "c_drv");
                 Insert(db, "Registry", "Registry.netdrv.Products", 2, @"Software\Test\SDF\Drivers\netdrv", "Products", "[~]", "c_drv");
+                Insert(db, "Registry", "Registry.netdrv.DriverStoreLocation", 2, @"Software\Test\SDF\Drivers\netdrv", "DriverStoreLocation", null, "c_drv");
+                Insert(db, "Registry", "Registry.netdrv.PublishedLocation", 2, @"Software\Test\SDF\Drivers\netdrv", "PublishedLocation", null, "c_drv");
                 Insert(db, "Registry", "regOther", 2, @"Software\Test\Other", "x", "1", "c_doc");
                 foreach (var row in (driverRows ?? "Driver.netdrv,f_inf,c_drv,1,14020,,").Split(';'))
                 {

@@ -130,7 +130,7 @@ namespace Intel.Deployment.WindowsInstaller
         {
           var result = EnumerateSubKeys( key, recursive, null );
           return fullPath
-            ? result.Select( subkey => Path.Combine( hive.ToString(), Key, subkey ) ).ToArray()
+            ? result.Select( subkey => string.Join( @"\", hive.ToString(), Key, subkey ) ).ToArray()
             : result;
         }
       }
