@@ -3,20 +3,37 @@
 // the prefix in front; before Initialize it goes to the console.
 namespace System
 {
+    /// <summary>Log levels, with the values of the WiX bootstrapper engine's.</summary>
+    public enum LogLevel
+    {
+        None = 0,
+        Standard = 1,
+        Verbose = 2,
+        Debug = 3,
+        Error = 4,
+    }
+
     public static class Log
     {
-        private static Action<string> _Sink = Console.WriteLine;
+        private static Action<string, LogLevel> _Sink = (line, level) => Console.WriteLine(line);
         private static string _Prefix = String.Empty;
 
         public static void Initialize(Action<string> sink, string prefix)
         {
-            _Sink = sink ?? Console.WriteLine;
+            Initialize(sink == null ? (Action<string, LogLevel>)null : (line, level) => sink(line), prefix, false);
+        }
+
+        /// <summary>A sink that is told each line's level; with alsoToConsole, lines go to the console too.</summary>
+        public static void Initialize(Action<string, LogLevel> sink, string prefix, bool alsoToConsole)
+        {
+            sink = sink ?? ((line, level) => Console.WriteLine(line));
+            _Sink = alsoToConsole ? (line, level) => { Console.WriteLine(line); sink(line, level); } : sink;
             _Prefix = prefix ?? String.Empty;
         }
 
         public static void WriteLine(string message)
         {
-            _Sink(_Prefix + message);
+            _Sink(_Prefix + message, LogLevel.Standard);
         }
 
         public static void WriteLine(string format, params object[] args)
@@ -26,12 +43,12 @@ namespace System
 
         public static void WriteException(Exception exception)
         {
-            WriteLine("Exception: " + exception);
+            _Sink(_Prefix + "Exception: " + exception, LogLevel.Error);
         }
 
         public static void WriteException(string message)
         {
-            WriteLine("Error: " + message);
+            _Sink(_Prefix + "Error: " + message, LogLevel.Error);
         }
 
         public static void WriteException(string format, params object[] args)
