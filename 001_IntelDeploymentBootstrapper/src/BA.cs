@@ -264,7 +264,7 @@ namespace Intel.Deployment.Bootstrapper
         {
             int customActionError = 0;
 
-            if (CustomActionProperties.IsSDFCustomActionInfo(args.Data, ref customActionError))
+            if (CustomActionProperties.IsSDFCustomActionInfo(args.Data, out customActionError))
             {
                 if (customActionError == 3010)
                 {
@@ -1077,7 +1077,7 @@ namespace Intel.Deployment.Bootstrapper
 
                 // Check Custom Action Results
 
-                if (CustomActionProperties.IsSDFCustomActionError(args.Data, ref overrideProcessExitCode))
+                if (CustomActionProperties.IsSDFCustomActionError(args.Data, out overrideProcessExitCode))
                 {
                     OverrideError = Result = overrideProcessExitCode;
 

@@ -60,6 +60,8 @@ namespace Intel.Deployment.Bootstrapper
     /// </summary>
     public enum SDPAction
     {
+        Unknown = 0,
+
         Install = 373,
         Modify = 73078,
         Repair = 135543,
@@ -119,5 +121,62 @@ namespace Intel.Deployment.Bootstrapper
         NoInstallBehavior = Detect | UIOnly | UIRequired | InteractiveUIRequired,
         AboutBehavior = Detect | UIOnly | UIRequired | InteractiveUIRequired,
         HelpBehavior = UIOnly | UIRequired | InteractiveUIRequired
+    }
+
+    /// <summary>
+    /// What an <see cref="SDPAction"/> value encodes: bits 0-3 are the WiX launch action, and the
+    /// bits from 4 up hold its <see cref="SDPActionBehavior"/> mask.
+    /// </summary>
+    public static class SDPActionExtensions
+    {
+        public static LaunchAction ToLaunchAction(this SDPAction action)
+        {
+            return (LaunchAction)((int)action & 0xF);
+        }
+
+        /// <summary>The action whose launch action Burn was started with; Unknown for the others.</summary>
+        public static SDPAction ToSDPAction(this LaunchAction launchAction)
+        {
+            foreach (SDPAction action in Enum.GetValues(typeof(SDPAction)))
+            {
+                if (launchAction != LaunchAction.Unknown && action.ToLaunchAction() == launchAction)
+                {
+                    return action;
+                }
+            }
+            return SDPAction.Unknown;
+        }
+
+        public static SDPActionBehavior GetBehavior(this SDPAction action)
+        {
+            return (SDPActionBehavior)(((int)action >> 4) & 0xFFF);
+        }
+
+        public static bool HasBehavior(this SDPAction action, SDPActionBehavior behavior)
+        {
+            return (action.GetBehavior() & behavior) == behavior;
+        }
+
+        public static bool IsDetectPhaseRequired(this SDPAction action) => action.HasBehavior(SDPActionBehavior.Detect);
+        public static bool IsPlanPhaseRequired(this SDPAction action) => action.HasBehavior(SDPActionBehavior.Plan);
+        public static bool IsApplyPhaseRequired(this SDPAction action) => action.HasBehavior(SDPActionBehavior.Apply);
+        public static bool IsExtractPhaseRequired(this SDPAction action) => action.HasBehavior(SDPActionBehavior.Extract);
+        public static bool ConfirmCompletion(this SDPAction action) => action.HasBehavior(SDPActionBehavior.ConfirmCompletion);
+        public static bool IsSidegradeAction(this SDPAction action) => action.HasBehavior(SDPActionBehavior.SidegradeAction);
+
+        /// <summary>
+        /// An install of a bundle that is already installed, in full UI, waits to detect until
+        /// the user has chosen modify, repair or uninstall.
+        /// </summary>
+        public static bool IsDetectPhaseDelayed(this SDPAction action, BundleInfo bundle)
+        {
+            return action == SDPAction.Install && bundle.IsAlreadyInstalled && CommandSettings.Current?.Display == Display.Full;
+        }
+
+        /// <summary>An uninstall that a newer bundle runs while it upgrades this one.</summary>
+        public static bool IsUninstallInTheContextOfAnUpgrade(this SDPAction action, Command command)
+        {
+            return action == SDPAction.Uninstall && command.Relation == RelationType.Upgrade;
+        }
     }
 }

@@ -1,3 +1,5 @@
+using System.Collections.ObjectModel;
+using Intel.Deployment.WindowsInstaller;
 using Microsoft.Deployment.Compression;
 using Microsoft.Deployment.Compression.Cab;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
@@ -354,29 +356,29 @@ namespace Intel.Deployment.Bootstrapper
                     return null;
                 }
 
-                if (!MsiHelper.IsPathMsiFormatted(installFolder)) {
-                    installFolder = MsiHelper.FormatPath(installFolder);
+                if (!MsiProperties.IsPathMsiFormatted(installFolder)) {
+                    installFolder = MsiProperties.FormatPath(installFolder);
                     SetString_Reserved(VariableNames.Reserved_InstallFolder, installFolder);
                 }
 
                 return installFolder;
             }
-            set { SetString_Reserved(VariableNames.Reserved_InstallFolder, MsiHelper.FormatPath(value)); }
+            set { SetString_Reserved(VariableNames.Reserved_InstallFolder, MsiProperties.FormatPath(value)); }
         }
 
         public string DefaultInstallFolder {
             get {
                 // Unlike InstallFolder there is no blank check here, so a missing value is also
-                // passed to MsiHelper.
+                // passed to MsiProperties.
                 var defaultInstallFolder = GetFormattedStringOrNull_Reserved(VariableNames.Reserved_DefaultInstallFolder);
-                if (!MsiHelper.IsPathMsiFormatted(defaultInstallFolder)) {
-                    defaultInstallFolder = MsiHelper.FormatPath(defaultInstallFolder);
+                if (!MsiProperties.IsPathMsiFormatted(defaultInstallFolder)) {
+                    defaultInstallFolder = MsiProperties.FormatPath(defaultInstallFolder);
                     SetString_Reserved(VariableNames.Reserved_DefaultInstallFolder, defaultInstallFolder);
                 }
 
                 return defaultInstallFolder;
             }
-            set { SetString_Reserved(VariableNames.Reserved_DefaultInstallFolder, MsiHelper.FormatPath(value)); }
+            set { SetString_Reserved(VariableNames.Reserved_DefaultInstallFolder, MsiProperties.FormatPath(value)); }
         }
 
         public string ResourceId_ProductName {

@@ -6,7 +6,7 @@ using Microsoft.Deployment.Compression;
 using Microsoft.Tools.WindowsInstallerXml;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using Intel.Deployment.WindowsInstaller;
-using Intel.Deployment.WindowsInstaller.Schema;
+using FileRow = Intel.Deployment.WindowsInstaller.FileRow;
 using Intel.Tools.DeviceManager;
 using Microsoft.Deployment.WindowsInstaller;
 using Database = Microsoft.Deployment.WindowsInstaller.Database;

@@ -1,3 +1,4 @@
+using System;
 using Intel.Deployment.Bootstrapper;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using System.IO;

@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using System;
 using System.Collections.Generic;
@@ -40,6 +41,17 @@ namespace Intel.Deployment.Bootstrapper
             {
                 PreplanFeatureTreeViewInfo(id, bundle);
             }
+        }
+
+        /// <summary>
+        /// A package with no bundle data behind it, as the designer's sample data shows one.
+        /// </summary>
+        public Package(string id)
+        {
+            this.Id = id;
+            this.Properties = new Dictionary<string, string>();
+            this.Features = new ObservableDictionary<string, Feature>();
+            this.FeaturesView = CreateCollectionView(this.Features);
         }
 
         private void InitializeProperties()

@@ -1,4 +1,3 @@
-using Intel.Deployment.Bootstrapper.Properties;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using System;
 using System.Collections;

@@ -160,37 +160,6 @@ namespace System.Windows
             o.Dispatcher.CheckAndInvoke(() => o.SetValue(property, value));
         }
 
-        /// <summary>Runs the action now on the dispatcher's own thread, else waits for the dispatcher to run it.</summary>
-        public static void CheckAndInvoke(this Dispatcher dispatcher, Action action)
-        {
-            if (dispatcher.CheckAccess())
-            {
-                action();
-            }
-            else
-            {
-                dispatcher.Invoke(action);
-            }
-        }
-
-        /// <summary>Runs the action now on the dispatcher's own thread, else queues it there.</summary>
-        public static void CheckAndBeginInvoke(this Dispatcher dispatcher, Action action)
-        {
-            if (dispatcher.CheckAccess())
-            {
-                action();
-            }
-            else
-            {
-                dispatcher.BeginInvoke(action);
-            }
-        }
-
-        public static void CheckAndInvoke(this DispatcherObject o, Action action)
-        {
-            o.Dispatcher.CheckAndInvoke(action);
-        }
-
         public static IntPtr GetWindowHandle(this Window window)
         {
             return new WindowInteropHelper(window).Handle;
@@ -208,6 +177,11 @@ namespace System.Windows
         public static DependencyProperty DependencyPropertyRegister<TOwner, TValue>(string name, TValue defaultValue)
         {
             return DependencyProperty.Register(name, typeof(TValue), typeof(TOwner), new PropertyMetadata(defaultValue));
+        }
+
+        public static DependencyProperty DependencyPropertyRegister<TOwner, TValue>(string name, Func<TOwner, Action<TValue>> changed)
+        {
+            return DependencyPropertyRegister<TOwner, TValue>(name, default(TValue), changed);
         }
 
         public static DependencyProperty DependencyPropertyRegister<TOwner, TValue>(string name, TValue defaultValue, Func<TOwner, Action<TValue>> changed)
@@ -246,6 +220,43 @@ namespace System.Windows
         {
             return DependencyProperty.Register(name, typeof(TValue), typeof(TOwner),
                 new PropertyMetadata(defaultValue, (d, e) => changed((TOwner)(object)d, e)));
+        }
+    }
+}
+
+namespace System.Windows.Threading
+{
+    public static class DispatcherExtensions
+    {
+        /// <summary>Runs the action now on the dispatcher's own thread, else waits for the dispatcher to run it.</summary>
+        public static void CheckAndInvoke(this Dispatcher dispatcher, Action action)
+        {
+            if (dispatcher.CheckAccess())
+            {
+                action();
+            }
+            else
+            {
+                dispatcher.Invoke(action);
+            }
+        }
+
+        /// <summary>Runs the action now on the dispatcher's own thread, else queues it there.</summary>
+        public static void CheckAndBeginInvoke(this Dispatcher dispatcher, Action action)
+        {
+            if (dispatcher.CheckAccess())
+            {
+                action();
+            }
+            else
+            {
+                dispatcher.BeginInvoke(action);
+            }
+        }
+
+        public static void CheckAndInvoke(this DispatcherObject o, Action action)
+        {
+            o.Dispatcher.CheckAndInvoke(action);
         }
     }
 }

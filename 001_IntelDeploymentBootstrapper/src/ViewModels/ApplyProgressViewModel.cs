@@ -72,7 +72,7 @@ namespace Intel.Deployment.Bootstrapper.ViewModels
         {
             // Only the last package the plan actually executes counts; once its InstallFinalize
             // starts, cancelling is turned off.
-            Package package = Bundle.Packages.LastOrDefault(pkg => pkg.Value.Execute != RequestState.None).Value;
+            Package package = Bundle.Packages.LastOrDefault(pkg => pkg.Value.Execute != ActionState.None).Value;
             if (package != null)
             {
                 // e.Data[0] holds the action name for ActionStart messages; the Count check guards

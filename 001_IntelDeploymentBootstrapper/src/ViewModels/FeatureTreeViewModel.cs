@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using Intel.Deployment.Bootstrapper.Models;
 using Intel.Deployment.Bootstrapper.ViewModels;

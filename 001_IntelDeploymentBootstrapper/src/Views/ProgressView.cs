@@ -4,5 +4,7 @@ namespace Intel.Deployment.Bootstrapper.Views {
     /// </summary>
     public class ProgressView : View {
         public ProgressView() : base() { }
+
+        public ProgressView(ViewModels.BaseViewModel viewModel) : base(viewModel) { }
     }
 }

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Intel.Deployment.Bootstrapper.Models;
 using Intel.Deployment.Bootstrapper.ViewModels;
-using Intel.Deployment.Bootstrapper.ViewModels.Aab;
 
 namespace Intel.Deployment.Bootstrapper.Views
 {
