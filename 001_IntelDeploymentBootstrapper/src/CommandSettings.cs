@@ -17,7 +17,7 @@ namespace Intel.Deployment.Bootstrapper
     /// </remarks>
     public class CommandSettings
     {
-        private BA BA;
+        private BundleInfo Bundle;
         private SDPAction _Action;
 
         public static CommandSettings Current { get; private set; }
@@ -28,7 +28,7 @@ namespace Intel.Deployment.Bootstrapper
             set
             {
                 _Action = value;
-                BA?.Bundle?.SetNumber(BundleInfo.VariableNames.Action, (long)value);
+                Bundle?.SetNumber(BundleInfo.VariableNames.Action, (long)value);
             }
         }
         public Display Display { get; private set; }
@@ -47,7 +47,7 @@ namespace Intel.Deployment.Bootstrapper
             _Action = ba.Command.Action.ToSDPAction();
             ReadSwitches(ba.Command.GetCommandLineArgs());
 
-            BA = ba;
+            Bundle = ba.Bundle;
             Action = _Action;
             ba.Bundle.SetNumber(BundleInfo.VariableNames.Display, (long)Display);
             ba.Bundle.SetNumber(BundleInfo.VariableNames.Restart, (long)Restart);

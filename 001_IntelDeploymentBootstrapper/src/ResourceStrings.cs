@@ -81,14 +81,13 @@ namespace Intel.Deployment.Bootstrapper {
                     if ((retVal = GetStringFromResourceManagers(identifier)) != null) { return retVal; }
                     if ((retVal = GetStringFromPayloadFile(identifier)) != null) { return retVal; }
 
-                    // The bundle variable is looked up as "ResourceString_" plus the already
-                    // prefixed id. For example, "Title" is looked up as
-                    // "ResourceString_ResourceString_Title".
+                    // The bundle variable is the id with the "ResourceString_" prefix, added when
+                    // missing. For example, "Title" is looked up as "ResourceString_Title".
                     if (!identifier.StartsWith("ResourceString_"))
                     { identifier = "ResourceString_" + identifier; }
 
                     string manifestRedirect;
-                    if ((manifestRedirect = Bundle.GetStringOrNull("ResourceString_" + identifier)) != null)
+                    if ((manifestRedirect = Bundle.GetStringOrNull(identifier)) != null)
                     {
                         if ((retVal = GetStringFromResourceManagers(manifestRedirect)) != null) { return retVal; }
 
