@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using Intel.Deployment.WindowsInstaller;
 using Microsoft.Deployment.WindowsInstaller;
+using Microsoft.Tools.WindowsInstallerXml;
 using Xunit;
 
 namespace Intel.Deployment.Tests
@@ -38,6 +39,21 @@ namespace Intel.Deployment.Tests
 
                 Assert.Equal(RegistryRoot.LocalMachine, RegistryTable.GetTable(db)["regSDFTracking"].Root);
                 Assert.Equal(2, MediaTable.GetTable(db).Count());
+
+                var validation = ValidationTable.GetTable(db);
+                Assert.Equal(2, validation.Count());
+                var foreignKey = validation["File", "Component_"];
+                Assert.Equal(new[] { "File", "Component_" }, foreignKey.IdValues.Values);
+                Assert.Equal("Component", foreignKey.KeyTable);
+                Assert.Equal(1, foreignKey.KeyColumn);
+                Assert.Null(foreignKey.MinValue);
+                Assert.Equal(ColumnCategory.Identifier, foreignKey.Category);
+                var sequence = validation["File", "Sequence"];
+                Assert.Equal(1, sequence.MinValue);
+                Assert.Equal(32767, sequence.MaxValue);
+                Assert.Null(sequence.KeyColumn);
+                Assert.Equal(ColumnCategory.Unknown, sequence.Category);
+                Assert.NotEqual(foreignKey, sequence);
             }
         }
 

@@ -48,6 +48,7 @@ namespace Intel.Deployment.Tests
                 db.Execute("CREATE TABLE `File` (`File` CHAR(72) NOT NULL, `Component_` CHAR(72) NOT NULL, `FileName` CHAR(255) NOT NULL LOCALIZABLE, `FileSize` LONG NOT NULL, `Version` CHAR(72), `Language` CHAR(20), `Attributes` SHORT, `Sequence` LONG NOT NULL PRIMARY KEY `File`)");
                 db.Execute("CREATE TABLE `Media` (`DiskId` SHORT NOT NULL, `LastSequence` LONG NOT NULL, `DiskPrompt` CHAR(64) LOCALIZABLE, `Cabinet` CHAR(255), `VolumeLabel` CHAR(32), `Source` CHAR(72) PRIMARY KEY `DiskId`)");
                 db.Execute("CREATE TABLE `Registry` (`Registry` CHAR(72) NOT NULL, `Root` SHORT NOT NULL, `Key` CHAR(255) NOT NULL LOCALIZABLE, `Name` CHAR(255) LOCALIZABLE, `Value` LONGCHAR LOCALIZABLE, `Component_` CHAR(72) NOT NULL PRIMARY KEY `Registry`)");
+                db.Execute("CREATE TABLE `_Validation` (`Table` CHAR(32) NOT NULL, `Column` CHAR(32) NOT NULL, `Nullable` CHAR(4) NOT NULL, `MinValue` LONG, `MaxValue` LONG, `KeyTable` CHAR(255), `KeyColumn` SHORT, `Category` CHAR(32), `Set` CHAR(255), `Description` CHAR(255) PRIMARY KEY `Table`, `Column`)");
                 db.Execute("CREATE TABLE `Driver` (`Driver` CHAR(72) NOT NULL, `File_` CHAR(72) NOT NULL, `Component_` CHAR(72) NOT NULL, `CustomSetupBehavior` CHAR(32), `DeviceDriverSetupBehavior` CHAR(32), `InfSectionSetupBehavior` CHAR(255), `NetworkConfigurationSetupBehavior` CHAR(32) PRIMARY KEY `Driver`)");
 
                 Insert(db, "Property", "ProductCode", productCode.ToLowerInvariant().Trim('{', '}'));
@@ -72,6 +73,8 @@ namespace Intel.Deployment.Tests
                 Insert(db, "Registry", "Registry.netdrv.DriverStoreLocation", 2, @"Software\Test\SDF\Drivers\netdrv", "DriverStoreLocation", null, "c_drv");
                 Insert(db, "Registry", "Registry.netdrv.PublishedLocation", 2, @"Software\Test\SDF\Drivers\netdrv", "PublishedLocation", null, "c_drv");
                 Insert(db, "Registry", "regOther", 2, @"Software\Test\Other", "x", "1", "c_doc");
+                Insert(db, "_Validation", "File", "Component_", "N", null, null, "Component", 1, "Identifier", null, "Foreign key into the Component table.");
+                Insert(db, "_Validation", "File", "Sequence", "N", 1, 32767, null, null, null, null, null);
                 foreach (var row in (driverRows ?? "Driver.netdrv,f_inf,c_drv,1,14020,,").Split(';'))
                 {
                     var values = row.Split(',');

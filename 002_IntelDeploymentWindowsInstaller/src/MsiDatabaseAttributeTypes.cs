@@ -56,8 +56,6 @@ namespace Intel.Deployment.WindowsInstaller
     {
       // A null array becomes an empty list, meaning the row has no identifier columns.
       this._IdColumnNames = new ReadOnlyCollection<string>( idColumnNames ?? new string[0] );
-      if( _IdColumnNames.Count > 1 )
-        throw new NotImplementedException( string.Format( "Multiple ID columns are not yet supported. The {0} class's {1} method may fail.", typeof( MsiDatabaseRow<> ), "GetHashCode" ) );
     }
 
     public ReadOnlyCollection<string> IdColumnNames

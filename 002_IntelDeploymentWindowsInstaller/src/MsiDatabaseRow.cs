@@ -188,13 +188,13 @@ namespace Intel.Deployment.WindowsInstaller
                     }
                     throw new InvalidCastException("Cannot convert Stream to " + memberDatatype.Name);
                 }
-                // String columns are parsed by enum name, integer columns are mapped by numeric
-                // value.
+                // String columns are parsed by enum name, a blank one giving the enum's default;
+                // integer columns are mapped by numeric value.
                 if (memberDatatype.IsEnum)
                 {
                     if(columnDatatype == typeof(string))
                     {
-                        return Enum.Parse(memberDatatype, recordValue as string);
+                        return _String.IsBlank(recordValue as string) ? Activator.CreateInstance(memberDatatype) : Enum.Parse(memberDatatype, recordValue as string);
                     }
                     return Enum.ToObject(memberDatatype, recordValue);
                 }
@@ -202,9 +202,10 @@ namespace Intel.Deployment.WindowsInstaller
                 {
                     return recordValue;
                 }
-                if(typeof(IConvertible).IsAssignableFrom(columnDatatype) && typeof(IConvertible).IsAssignableFrom(memberDatatype))
+                var convertibleDatatype = Nullable.GetUnderlyingType(memberDatatype) ?? memberDatatype;
+                if(typeof(IConvertible).IsAssignableFrom(columnDatatype) && typeof(IConvertible).IsAssignableFrom(convertibleDatatype))
                 {
-                    return Convert.ChangeType(recordValue, memberDatatype);
+                    return Convert.ChangeType(recordValue, convertibleDatatype);
                 }
                 if(recordValue is string && memberDatatype == typeof(Guid))
                 {
