@@ -173,6 +173,8 @@ namespace Intel.Deployment.Tests
                     driver.ResolveSetupFilePath(source);
                     Assert.Equal(Path.Combine(source, "b", "deeper", "netdrv.inf"), driver.RedirectedSetupFilePath);
                     Assert.Equal(packaged, driver.SetupFilePath);
+                    Assert.False(File.Exists(packaged));
+                    Assert.Equal(driver.RedirectedSetupFilePath, driver.Setup.Inf);
 
                     Directory.CreateDirectory(Path.Combine(source, "a"));
                     File.WriteAllText(Path.Combine(source, "a", "netdrv.inf"), "inf");
@@ -180,8 +182,13 @@ namespace Intel.Deployment.Tests
                     Assert.EndsWith("netdrv.inf", driver.RedirectedSetupFilePath);
                     Assert.True(driver.IsSourceRedirected);
 
+                    Directory.CreateDirectory(Path.GetDirectoryName(packaged));
+                    File.WriteAllText(packaged, "inf");
                     driver.ResolveSetupFilePath(Path.Combine(_Folder, "nowhere"));
                     Assert.Null(driver.RedirectedSetupFilePath);
+                    Assert.Equal(packaged, driver.Setup.Inf);
+                    driver.ResolveSetupFilePath(source);
+                    Assert.Equal(driver.RedirectedSetupFilePath, driver.Setup.Inf);
                 }
                 finally
                 {

@@ -319,8 +319,8 @@ namespace Intel.Deployment.WindowsInstaller {
             }
             // Search order: the resolved setup file path, then the tracked driver store copy, then
             // the extract path. The first file that exists wins.
-            if (File.Exists(SetupFilePath)) {
-                driverSetupFilePath = SetupFilePath;
+            if (File.Exists(UserSelectedSetupFilePath ?? RedirectedSetupFilePath ?? SetupFilePath)) {
+                driverSetupFilePath = UserSelectedSetupFilePath ?? RedirectedSetupFilePath ?? SetupFilePath;
             } else if (File.Exists(TrackedDriverStoreLocation)) {
                 driverSetupFilePath = TrackedDriverStoreLocation;
             } else if (File.Exists(SetupFile.ExtractPath)) {
@@ -836,6 +836,7 @@ namespace Intel.Deployment.WindowsInstaller {
             SetupFilePath = SetupFile.TargetPath;
             RedirectedSetupFilePath = null;
             UserSelectedSetupFilePath = null;
+            _Setup = null;
 
             if (!_String.IsBlank(redirectedDriverSource)) {
                 var discoveredSetupFilePaths = Folder.GetFilesSafe(redirectedDriverSource, SetupFile.FileName, SearchOption.TopDirectoryOnly);
