@@ -160,9 +160,10 @@ namespace System.Windows
             o.Dispatcher.CheckAndInvoke(() => o.SetValue(property, value));
         }
 
+        /// <summary>The window's handle; IntPtr.Zero, Burn's "no parent window", when there is no window.</summary>
         public static IntPtr GetWindowHandle(this Window window)
         {
-            return new WindowInteropHelper(window).Handle;
+            return window == null ? IntPtr.Zero : new WindowInteropHelper(window).Handle;
         }
     }
 
