@@ -43,8 +43,9 @@ namespace Intel.Deployment.Bootstrapper.ViewModels
         {
             lock (ProgressMutex)
             {
-                Package package = Bundle.Packages[e.PackageId];
-                PackageDisplayName = package.DisplayInUI ? package.DisplayName : string.Empty;
+                // A related bundle being removed is not among the packages, and shows no name.
+                Package package = Bundle.Packages.ContainsKey(e.PackageId) ? Bundle.Packages[e.PackageId] : null;
+                PackageDisplayName = package != null && package.DisplayInUI ? package.DisplayName : string.Empty;
                 Message = string.Empty;
                 // The engine stops at the next callback that returns Cancel, so each handler
                 // reports the cancel flag back through e.Result.
