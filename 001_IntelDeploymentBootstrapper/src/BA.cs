@@ -1246,6 +1246,9 @@ namespace Intel.Deployment.Bootstrapper
 
         private void OnExtractComplete(int status)
         {
+            // The status is the exit code in every display mode; full UI also shows a failure.
+            Result = status;
+
             switch (CommandSettings.Display)
             {
                 case Display.Passive:
