@@ -103,16 +103,17 @@ namespace Intel.Deployment.Tests
         public void ResourceStrings_ManagersExpansionAndLocalizedFiles()
         {
             Assert.Equal("Next", ResourceStrings.GetString("Button_Next"));
-            Assert.Equal("Welcome. This will install Intel Driver on your computer.", ResourceStrings.GetString("IntroView_InstallMessage"));
+            Assert.Equal("Intel Driver", ResourceStrings.GetString("ProductName"));
 
             ResourceStrings.AddResourceManager(new TestStrings(new Dictionary<string, string>
             {
                 { "ProductName", "Test Product {#Edition}" },
                 { "Edition", "Pro" },
+                { "Greeting", "Welcome. This will install {#ProductName} on your computer." },
                 { "LoopA", "a {#LoopB}" },
                 { "LoopB", "b {#LoopA}" },
             }));
-            Assert.Equal("Welcome. This will install Test Product Pro on your computer.", ResourceStrings.GetString("IntroView_InstallMessage"));
+            Assert.Equal("Welcome. This will install Test Product Pro on your computer.", ResourceStrings.GetString("Greeting"));
             Assert.Null(ResourceStrings.GetString("LoopA"));
 
             var folder = Path.GetDirectoryName(typeof(ResourceStrings).Assembly.Location);
