@@ -161,13 +161,20 @@ namespace Intel.Deployment.Tests
                     Assert.Equal(TestPackage.InfText, File.ReadAllText(files["f_inf"].ExtractPath));
                     Assert.Equal("read me", File.ReadAllText(files["f_readme"].ExtractPath));
                     Assert.True(File.Exists(cabinet.ExtractedFullPath));
+                    cabinet.ExtractFiles(new Intel.Deployment.WindowsInstaller.FileRow[0]);
                 }
                 finally
                 {
-                    cabinet.Dispose();
+                    files["f_sys"].Media.Dispose();
                 }
                 Assert.False(File.Exists(cabinet.ExtractedFullPath));
                 Assert.False(Directory.Exists(cabinet.ExtractedContentsFullPath));
+
+                // A disposed cabinet is extracted anew when its files are asked for again.
+                files["f_sys"].Extract();
+                Assert.Equal("driver binary", File.ReadAllText(files["f_sys"].ExtractPath));
+                File.Delete(cabinet.ExtractedFullPath);
+                Directory.Delete(cabinet.ExtractedContentsFullPath, true);
             }
         }
     }

@@ -175,9 +175,8 @@ namespace Intel.Deployment.WindowsInstaller
             Log.WriteLine("        Cabinet: " + Id);
             Log.WriteLine("   Cabinet Path: " + FullPath);
             Log.WriteLine("    Destination: " + ExtractedContentsFullPath);
-            // Pads ids to the longest one so names line up; an empty row list makes Max throw
-            // before anything is unpacked.
-            var longestFileRowId = fileRows.Max(row => row.Id.Length);
+            // Pads ids to the longest one so names line up; an empty row list logs no names.
+            var longestFileRowId = fileRows.Select(row => row.Id.Length).DefaultIfEmpty().Max();
             var logLine = "    {0,-" + longestFileRowId + "}: {1}";
             foreach (var fileRow in fileRows)
             {
@@ -220,6 +219,10 @@ namespace Intel.Deployment.WindowsInstaller
         protected override void FreeManagedResources()
         {
             // The extracted cabinet and contents folder are deleted before the base disposal runs.
+            // The cabinet leaves the cache and forgets its cabinet info, so a later request
+            // extracts it again.
+            AllMediaCabinets.Remove(this);
+            _CabinetInfo = null;
             if (File.Exists(ExtractedFullPath))
             {
                 File.Delete(ExtractedFullPath);
