@@ -56,7 +56,7 @@ namespace Intel.Deployment.Tests
                 Insert(db, "Property", "ProductName", "Test Driver");
                 Insert(db, "Directory", "TARGETDIR", null, "SourceDir");
                 Insert(db, "Directory", "ProgramFilesFolder", "TARGETDIR", ".");
-                Insert(db, "Directory", "INSTALLDIR", "ProgramFilesFolder", "INSTDIR|Drivers");
+                Insert(db, "Directory", "INSTALLDIR", "ProgramFilesFolder", "INSTDIR|Drivers:SRCDIR|Source");
                 Insert(db, "Directory", "DRVDIR", "INSTALLDIR", "NetDrv");
                 Insert(db, "Component", "c_drv", "{11111111-2222-3333-4444-555555555555}", "DRVDIR", 0, null, "f_inf");
                 Insert(db, "Component", "c_doc", "{21111111-2222-3333-4444-555555555555}", "INSTALLDIR", 0, null, "f_readme");
@@ -72,7 +72,7 @@ namespace Intel.Deployment.Tests
                 Insert(db, "Registry", "Registry.netdrv.Products", 2, @"Software\Test\SDF\Drivers\netdrv", "Products", "[~]", "c_drv");
                 Insert(db, "Registry", "Registry.netdrv.DriverStoreLocation", 2, @"Software\Test\SDF\Drivers\netdrv", "DriverStoreLocation", null, "c_drv");
                 Insert(db, "Registry", "Registry.netdrv.PublishedLocation", 2, @"Software\Test\SDF\Drivers\netdrv", "PublishedLocation", null, "c_drv");
-                Insert(db, "Registry", "regOther", 2, @"Software\Test\Other", "x", "1", "c_doc");
+                Insert(db, "Registry", "regOther", 2, @"Software\Test\SDFOther", "x", "1", "c_doc");
                 Insert(db, "_Validation", "File", "Component_", "N", null, null, "Component", 1, "Identifier", null, "Foreign key into the Component table.");
                 Insert(db, "_Validation", "File", "Sequence", "N", 1, 32767, null, null, null, null, null);
                 foreach (var row in (driverRows ?? "Driver.netdrv,f_inf,c_drv,1,14020,,").Split(';'))

@@ -21,10 +21,10 @@ namespace Intel.Deployment.WindowsInstaller
         [MsiDatabaseColumn("DefaultDir")] public String DefaultDir { get; set; }
 
         /// <summary>
-        /// The part of DefaultDir after the last '|' is the long name. For example,
-        /// "PROGRA~1|Program Files" gives "Program Files".
+        /// The target part of DefaultDir, before any ':' and its source directory, holds the long
+        /// name after its last '|'. For example, "PROGRA~1|Program Files:Src" gives "Program Files".
         /// </summary>
-        public String DirectoryName { get { return _DirectoryName ?? (_DirectoryName = DefaultDir?.Split('|')?.LastOrDefault() ?? String.Empty); } }
+        public String DirectoryName { get { return _DirectoryName ?? (_DirectoryName = DefaultDir?.Split(':')[0].Split('|')?.LastOrDefault() ?? String.Empty); } }
         public DirectoryRow ParentDirectory { get { return _Parent ?? (_Parent = Table[Directory_Parent]); } }
         public List<DirectoryRow> ChildDirectories { get { return _Children ?? (_Children = Table.Where(row => row.Directory_Parent == Id).ToList()); } }
         public List<DirectoryRow> DescendantDirectories { get { return _DescendantDirectories ?? (_DescendantDirectories = GetDescendantDirectories()); } }
@@ -50,7 +50,10 @@ namespace Intel.Deployment.WindowsInstaller
                     path = Context.Session[Id];
                     if (path.IsBlank())
                     {
-                        path = Context.Session.GetTargetPath(Id);
+                        // Before costing the session has no target path; the table fallback
+                        // below is then used.
+                        try { path = Context.Session.GetTargetPath(Id); }
+                        catch (InstallerException e) { Log.WriteException(e); }
                     }
                 }
                 if (path.IsBlank())

@@ -127,11 +127,11 @@ namespace Intel.Deployment.WindowsInstaller
 			{
 				foreach (RegistryRow row in Rows)
 				{
-					// Matches case-insensitively by path prefix under the same root. The tracking
-					// key itself is included, and so is any key whose path text merely begins with
-					// the tracking key's text.
+					// Matches case-insensitively under the same root: the tracking key itself and the
+					// keys beneath it, not a sibling whose path text merely begins with its text.
 					if (row.Root == TrackingKey.Root &&
-						row.Key.StartsWith(TrackingKey.Key, StringComparison.OrdinalIgnoreCase))
+						(row.Key.Equals(TrackingKey.Key, StringComparison.OrdinalIgnoreCase) ||
+						row.Key.StartsWith(TrackingKey.Key + "\\", StringComparison.OrdinalIgnoreCase)))
 					{
 						keys.Add(row);
 					}
