@@ -133,6 +133,15 @@ namespace Intel.Deployment.Tests
             Assert.Equal(TestPackage.ProductCode.ToLowerInvariant().Trim('{', '}'), deferred.GetProperty("ProductCode"));
             Assert.Null(deferred.GetProperty("ProductName"));
             Assert.Throws<NotImplementedException>(() => deferred.AppendCustomActionData("Again"));
+
+            // Data kept from a session that has closed still reads, and such tables stay out of the cache.
+            var kept = new MsiDatabaseQueryContext(deferred);
+            deferred.Close();
+            var cache = (System.Collections.IList)typeof(MsiDatabaseTable<RegistryRow>).GetField("_SingletonTables", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var cached = cache.Count;
+            Assert.NotNull(RegistryTable.GetTable(kept)["Registry.netdrv"]);
+            Assert.NotNull(RegistryTable.GetTable(kept)["Registry.netdrv"]);
+            Assert.Equal(cached, cache.Count);
         }
 
         [Fact]

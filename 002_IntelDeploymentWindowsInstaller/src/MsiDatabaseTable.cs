@@ -131,13 +131,14 @@ namespace Intel.Deployment.WindowsInstaller
       // cached tables.
       var tableName = GetTableName( typeof( TTable ), context.Database );
       // A cached table is reused only when both contexts are available and share an installer
-      // handle. Otherwise a new table is built and added to the cache.
+      // handle. Otherwise a new table is built, and cached only when its context is available.
       var existingSingleton = GetSingletonTable( tableName, context ) as TTable;
       if( existingSingleton == null )
       {
         existingSingleton = new TTable();
         existingSingleton.Initialize( context );
-        SingletonTables.Add( existingSingleton );
+        if( context.IsAvailable )
+          SingletonTables.Add( existingSingleton );
       }
       return existingSingleton;
     }
@@ -201,7 +202,7 @@ namespace Intel.Deployment.WindowsInstaller
                 this.OnEnumeratedRow();
               }
               else
-                System.Log.WriteException( "{0} table record {1} is null.", i );
+                System.Log.WriteException( "{0} table record {1} is null.", this.Name, i );
               // Null records are skipped but still counted, so i stays the record's position in
               // the view.
               i++;
