@@ -664,6 +664,9 @@ namespace Intel.Deployment.WindowsInstaller {
                                 var productContext = MsiDatabaseQueryContext.FromProductCode(productCode);
 
                                 if (productContext != null) {
+                                    // The rows built here copy what they need, so the product's
+                                    // database is closed with the key.
+                                    using (productContext.Database)
                                     using (var legacySdfDriverTrackingProductKey = legacySdfDriverTrackingKey.OpenSubKey(Path.Combine(productCode, "Drivers"))) {
                                         if (legacySdfDriverTrackingProductKey == null) continue;
 

@@ -169,7 +169,7 @@ namespace Intel.Deployment.WindowsInstaller
       // The hive name is matched case-insensitively after trimming. Abbreviated forms fall to the
       // default and throw.
       var rootString = parts[0].ToUpperInvariant().Trim();
-      var key = parts[1];
+      var key = parts.Length > 1 ? parts[1] : string.Empty;
       switch( rootString )
       {
         case "HKEY_CLASSES_ROOT":
