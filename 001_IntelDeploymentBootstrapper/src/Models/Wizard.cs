@@ -11,6 +11,9 @@ namespace Intel.Deployment.Bootstrapper.Models {
     /// </summary>
     public class Wizard : DependencyObjectBase {
         public Wizard() {
+            // Each wizard has its own page list; the metadata default would be shared by all.
+            Views = new ObservableCollection<View>();
+
             // At design time a sample title and one page are loaded so the designer shows content.
             // NextView moves the index from -1 to 0.
             if (IsInDesignMode) {
@@ -49,8 +52,8 @@ namespace Intel.Deployment.Bootstrapper.Models {
         public static readonly DependencyProperty CurrentViewProperty = DependencyProperty.Register("CurrentView", typeof(View), typeof(Wizard), new PropertyMetadata(null, OnCurrentViewChanged));
 
         /// <summary>
-        /// The default collection in the metadata is one instance shared by every Wizard that never
-        /// assigns Views, so adding to it on one wizard adds to all of them.
+        /// The default collection in the metadata is one instance shared by every Wizard, so the
+        /// constructor gives each wizard its own.
         /// </summary>
         public static readonly DependencyProperty ViewsProperty = DependencyProperty.Register("Views", typeof(ObservableCollection<View>), typeof(Wizard), new PropertyMetadata(new ObservableCollection<View>(), OnViewsChanged));
 

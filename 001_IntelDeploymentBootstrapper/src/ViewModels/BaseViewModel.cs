@@ -18,6 +18,8 @@ namespace Intel.Deployment.Bootstrapper.ViewModels
 
         public BaseViewModel()
         {
+            // Each view model has its own message list; the metadata default would be shared.
+            Messages = new ObservableCollection<string>();
             // The placeholder text is set only in the designer and only when no message is already
             // set.
             if (IsInDesignMode && string.IsNullOrEmpty(Message))
@@ -28,6 +30,7 @@ namespace Intel.Deployment.Bootstrapper.ViewModels
 
         public BaseViewModel(string message)
         {
+            Messages = new ObservableCollection<string>();
             Message = message;
         }
 
@@ -91,8 +94,8 @@ namespace Intel.Deployment.Bootstrapper.ViewModels
             set { SetValueThreadSafe(MessagesProperty, value); }
         }
         /// <summary>
-        /// This default collection is given once at registration, so every instance that never
-        /// assigns Messages shares the same list.
+        /// This default collection is given once at registration and shared, so the constructors
+        /// give each instance its own.
         /// </summary>
         public static readonly DependencyProperty MessagesProperty =
           DO.DependencyPropertyRegister<BaseViewModel, ObservableCollection<string>>("Messages",
