@@ -415,13 +415,16 @@ namespace Intel.Deployment.Bootstrapper
                     // than blocking.
                     if (TryObtainMutex(mutex, TimeSpan.FromSeconds(10)))
                     {
-                        CreateConcurrencyLockMutex();
-
-                        // The retrieval mutex is released only on success. If
-                        // CreateConcurrencyLockMutex throws, disposing the Mutex does not release
-                        // ownership, and the abandoned mutex is then seen as obtained by the next
-                        // process.
-                        mutex.ReleaseMutex();
+                        try
+                        {
+                            CreateConcurrencyLockMutex();
+                        }
+                        finally
+                        {
+                            // Released when CreateConcurrencyLockMutex throws too: disposing the
+                            // Mutex does not release ownership.
+                            mutex.ReleaseMutex();
+                        }
                     }
                     else
                     {

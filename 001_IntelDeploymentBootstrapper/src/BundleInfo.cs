@@ -684,7 +684,7 @@ namespace Intel.Deployment.Bootstrapper
 
         /// <summary>
         /// The reserved variable stores only the name of the real variable. A missing pointer is
-        /// logged, and the logged name is then always null.
+        /// logged with the reserved variable's name.
         /// </summary>
         private string GetStringOrNull_Reserved(string reservedVariableName)
         {
@@ -693,7 +693,7 @@ namespace Intel.Deployment.Bootstrapper
             {
                 return GetStringOrNull(referenceToCustomisableName);
             }
-            Log.WriteException("The Reserved variable was not found: '{0}'", referenceToCustomisableName);
+            Log.WriteException("The Reserved variable was not found: '{0}'", reservedVariableName);
             return null;
         }
         private string GetFormattedStringOrNull_Reserved(string reservedVariableName)
@@ -703,7 +703,7 @@ namespace Intel.Deployment.Bootstrapper
             {
                 return GetFormattedStringOrNull(referenceToCustomisableName);
             }
-            Log.WriteException("The Reserved variable was not found: '{0}'", referenceToCustomisableName);
+            Log.WriteException("The Reserved variable was not found: '{0}'", reservedVariableName);
             return null;
         }
 
@@ -715,7 +715,7 @@ namespace Intel.Deployment.Bootstrapper
                 SetString(referenceToCustomisableName, value);
                 return;
             }
-            Log.WriteException("The Reserved variable was not found: '{0}'", referenceToCustomisableName);
+            Log.WriteException("The Reserved variable was not found: '{0}'", reservedVariableName);
         }
 
 

@@ -459,13 +459,21 @@ namespace Intel.Deployment.Bootstrapper
         private static TempFolder UnbindToTempFolder()
         {
             // Disposal of the temp folder is left to the caller; an exception during unbinding
-            // leaves it undisposed.
+            // disposes it here before it is rethrown.
             TempFolder tempFolder = TempFolder.Create();
-            Log.WriteLine("Unbinding to temporary folder: " + tempFolder.FullName);
-            Unbinder unbinder = new Unbinder();
-            unbinder.Unbind(BA.Current.Bundle.ExecutableLocation, OutputType.Bundle, tempFolder.FullName);
-            unbinder.DeleteTempFiles();
-            Log.WriteLine("Unbinding complete.");
+            try
+            {
+                Log.WriteLine("Unbinding to temporary folder: " + tempFolder.FullName);
+                Unbinder unbinder = new Unbinder();
+                unbinder.Unbind(BA.Current.Bundle.ExecutableLocation, OutputType.Bundle, tempFolder.FullName);
+                unbinder.DeleteTempFiles();
+                Log.WriteLine("Unbinding complete.");
+            }
+            catch
+            {
+                tempFolder.Dispose();
+                throw;
+            }
 
             return tempFolder;
         }

@@ -97,6 +97,8 @@ namespace Intel.Deployment.Bootstrapper {
                 {
                     // .NET 4.5 and .NET 4.0
                     regKey = constructorInfo2.Invoke(new object[] { regKeyHandle, true, false, false, hiveKeyOpen == _hiveKeys[RegistryHive.PerformanceData] });
+                    // The key owns the raw handle here, so the unused wrapper must not close it.
+                    ((System.Runtime.InteropServices.SafeHandle)safeRegKey).SetHandleAsInvalid();
                 }
                 else if (constructorInfo != null)
                 {
