@@ -587,41 +587,41 @@ namespace Intel.Deployment.Bootstrapper
         /// </summary>
         public List<string> GetStringIndexedList(string variableName)
         {
-            List<string> array = new List<string>();
+            List<string> values = new List<string>();
             if (Engine.StringVariables.Contains(variableName))
             {
-                array.Add(Engine.StringVariables[variableName]);
+                values.Add(Engine.StringVariables[variableName]);
             }
-            int num = 0;
+            int index = 0;
             string name;
             // The concatenated name is never null, so only the break ends the loop.
-            while ((name = variableName + '_' + (num++).ToString()) != null)
+            while ((name = variableName + '_' + (index++).ToString()) != null)
             {
                 if (!Engine.StringVariables.Contains(name))
                 {
                     break;
                 }
-                array.Add(Engine.StringVariables[name]);
+                values.Add(Engine.StringVariables[name]);
             }
-            return array;
+            return values;
         }
 
         public Dictionary<string, string> GetStringIndexedDictionary(string variableName)
         {
-            Dictionary<string, string> array = new Dictionary<string, string>();
+            Dictionary<string, string> values = new Dictionary<string, string>();
             if (Engine.StringVariables.Contains(variableName))
             {
                 // Keys are the full variable names, e.g. "X" and "X_0".
-                array[variableName] = Engine.StringVariables[variableName];
+                values[variableName] = Engine.StringVariables[variableName];
             }
-            int num = 0;
-            string text;
-            while (Engine.StringVariables.Contains(text = variableName + '_' + (num).ToString()))
+            int index = 0;
+            string name;
+            while (Engine.StringVariables.Contains(name = variableName + '_' + (index).ToString()))
             {
-                array[text] = Engine.StringVariables[text];
-                num++;
+                values[name] = Engine.StringVariables[name];
+                index++;
             }
-            return array;
+            return values;
         }
 
         public T? GetEnumOrNull<T>(string variableName) where T : struct

@@ -20,20 +20,20 @@ namespace Intel.Deployment.Bootstrapper
         /// </summary>
         public static List<MupMapping> GetAll(System.IO.Folder destination)
         {
-            List<MupMapping> array = new List<MupMapping>();
-            List<string> list = BA.Current.Bundle.GetStringIndexedList("MupMapping");
-            foreach (var current in list)
+            List<MupMapping> mupMappings = new List<MupMapping>();
+            List<string> variableValues = BA.Current.Bundle.GetStringIndexedList("MupMapping");
+            foreach (var variableValue in variableValues)
             {
-                MupMapping current2 = MupMapping.FromMupMappingVariable(current);
-                current2.Destination = System.IO.Path.Combine(new string[]
+                MupMapping mupMapping = MupMapping.FromMupMappingVariable(variableValue);
+                mupMapping.Destination = System.IO.Path.Combine(new string[]
         {
           destination.FullName,
           "production",
-          current2.Destination
+          mupMapping.Destination
         });
-                array.Add(current2);
+                mupMappings.Add(mupMapping);
             }
-            return array;
+            return mupMappings;
         }
 
         /// <summary>
@@ -47,23 +47,23 @@ namespace Intel.Deployment.Bootstrapper
             try
             {
                 mupMapping = new MupMapping();
-                string[] array = (
-                    from str in variableValue.Split(new char[]
+                string[] fields = (
+                    from field in variableValue.Split(new char[]
           {
             ';'
           })
-                    select str.Trim()).ToArray<string>();
+                    select field.Trim()).ToArray<string>();
 
                 // This fires for too many fields as well as too few, so a stray ';' rejects the
                 // entry.
-                if (array.Length != 6) {
+                if (fields.Length != 6) {
                     throw new System.Exception("Too few arguments.");
                 }
 
-                string osType = array[0];
-                string osArchitecture = array[1];
-                string osVersion = array[2];
-                string productType = array[3];
+                string osType = fields[0];
+                string osArchitecture = fields[1];
+                string osVersion = fields[2];
+                string productType = fields[3];
                 if (string.IsNullOrEmpty(osArchitecture) || string.IsNullOrEmpty(osVersion))
                 {
                     throw new System.Exception("The OS information is missing.");
@@ -78,7 +78,7 @@ namespace Intel.Deployment.Bootstrapper
                 mupMapping.OSProductType = MupMapping.GetProductType(productType);
                 // Split never yields null, so both parts are at least empty. Empty parts give "-",
                 // and "a-" is only two characters, so both are rejected by the length check below.
-                mupMapping.OSFolder = string.Format("{0}-{1}", array[4] ?? string.Empty, array[5] ?? string.Empty);
+                mupMapping.OSFolder = string.Format("{0}-{1}", fields[4] ?? string.Empty, fields[5] ?? string.Empty);
                 mupMapping.Destination = mupMapping.OSFolder;
                 if (mupMapping.Destination.Length < 3)
                 {
@@ -99,19 +99,19 @@ namespace Intel.Deployment.Bootstrapper
         /// </summary>
         private static OSProductType GetProductType(string value)
         {
-            OSProductType oSProductType = default(OSProductType);
+            OSProductType productType = default(OSProductType);
             if (!System.String.IsNullOrWhiteSpace(value))
             {
-                int num;
-                if (int.TryParse(value, out num))
+                int number;
+                if (int.TryParse(value, out number))
                 {
-                    oSProductType = (OSProductType)num;
+                    productType = (OSProductType)number;
                 }
                 else
                 {
                     try
                     {
-                        oSProductType = (OSProductType)System.Enum.Parse(typeof(OSProductType), value, true);
+                        productType = (OSProductType)System.Enum.Parse(typeof(OSProductType), value, true);
                     }
                     catch (System.Exception ex)
                     {
@@ -119,7 +119,7 @@ namespace Intel.Deployment.Bootstrapper
                     }
                 }
             }
-            return oSProductType;
+            return productType;
         }
     }
 }

@@ -154,18 +154,18 @@ namespace Intel.Deployment.Bootstrapper
             // These bundle variables are named PackageInfo_<id>_DisplayCondition,
             // _DisplayNameFallback and _DisplayNameResourceId. When the bundle is null, all three
             // are null.
-            string stringOrNull = bundle?.GetStringOrNull(packageVariablePrefix + "_DisplayCondition");
-            string stringOrNull2 = bundle?.GetStringOrNull(packageVariablePrefix + "_DisplayNameFallback");
-            string stringOrNull3 = bundle?.GetStringOrNull(packageVariablePrefix + "_DisplayNameResourceId");
+            string displayCondition = bundle?.GetStringOrNull(packageVariablePrefix + "_DisplayCondition");
+            string displayNameFallback = bundle?.GetStringOrNull(packageVariablePrefix + "_DisplayNameFallback");
+            string displayNameResourceId = bundle?.GetStringOrNull(packageVariablePrefix + "_DisplayNameResourceId");
 
             // The package gets a display name when it has no condition, when its condition is
             // true, or when the action is NoInstall. Otherwise DisplayName stays null and the
             // package is hidden.
-            if (string.IsNullOrEmpty(stringOrNull) || BA.Current.Engine.EvaluateCondition(stringOrNull) || CommandSettings.Current.Action == SDPAction.NoInstall)
+            if (string.IsNullOrEmpty(displayCondition) || BA.Current.Engine.EvaluateCondition(displayCondition) || CommandSettings.Current.Action == SDPAction.NoInstall)
             {
                 // The localized text comes first, then the fallback text, then the raw resource
                 // id. The result is null only when all three are missing.
-                this.DisplayName = ResourceStrings.GetString(stringOrNull3) ?? stringOrNull2 ?? stringOrNull3;
+                this.DisplayName = ResourceStrings.GetString(displayNameResourceId) ?? displayNameFallback ?? displayNameResourceId;
             }
         }
 

@@ -85,25 +85,25 @@ namespace Intel.Deployment.Bootstrapper {
 
                 // Passing true makes the wrapper own the handle and close it when it is released.
                 object safeRegKey = safeRegHandlecon.Invoke(new object[] { regKeyHandle, true });
-                ConstructorInfo constructorInfo = typeof(RegistryKey).GetConstructor(BindingFlags.NonPublic | BindingFlags.Instance, null, new Type[] { safeRegHandleType, typeof(bool) }, null);
-                ConstructorInfo constructorInfo2 = typeof(RegistryKey).GetConstructor(BindingFlags.NonPublic | BindingFlags.Instance, null, new Type[] { typeof(IntPtr), typeof(bool), typeof(bool), typeof(bool), typeof(bool) }, null);
+                ConstructorInfo safeHandleConstructor = typeof(RegistryKey).GetConstructor(BindingFlags.NonPublic | BindingFlags.Instance, null, new Type[] { safeRegHandleType, typeof(bool) }, null);
+                ConstructorInfo rawHandleConstructor = typeof(RegistryKey).GetConstructor(BindingFlags.NonPublic | BindingFlags.Instance, null, new Type[] { typeof(IntPtr), typeof(bool), typeof(bool), typeof(bool), typeof(bool) }, null);
 
                 object regKey;
 
                 // The private RegistryKey constructors differ between runtimes. The constructor
                 // that takes a raw handle is tried first, then the one that takes a safe handle,
                 // then the static FromHandle.
-                if (constructorInfo2 != null)
+                if (rawHandleConstructor != null)
                 {
                     // .NET 4.5 and .NET 4.0
-                    regKey = constructorInfo2.Invoke(new object[] { regKeyHandle, true, false, false, hiveKeyOpen == _hiveKeys[RegistryHive.PerformanceData] });
+                    regKey = rawHandleConstructor.Invoke(new object[] { regKeyHandle, true, false, false, hiveKeyOpen == _hiveKeys[RegistryHive.PerformanceData] });
                     // The key owns the raw handle here, so the unused wrapper must not close it.
                     ((System.Runtime.InteropServices.SafeHandle)safeRegKey).SetHandleAsInvalid();
                 }
-                else if (constructorInfo != null)
+                else if (safeHandleConstructor != null)
                 {
                     // .NET 3.5
-                    regKey = constructorInfo.Invoke(new object[] { safeRegKey, true });
+                    regKey = safeHandleConstructor.Invoke(new object[] { safeRegKey, true });
                 }
                 else
                 {

@@ -280,7 +280,7 @@ namespace Intel.Deployment.WindowsInstaller
     private static string GetTableName( Type tableType, Database database )
     {
       string tableName = null;
-      var striped = "Table";
+      var tableSuffix = "Table";
       // The attribute's TableName wins when not blank. Otherwise the class name minus a trailing
       // "Table" is used, for example DriverTable gives "Driver".
       if( ( tableType.GetCustomAttributes( typeof( MsiDatabaseTableAttribute ), false ).FirstOrDefault() is MsiDatabaseTableAttribute tableAttribute ) && !System._String.IsBlank( tableAttribute.TableName ) )
@@ -288,8 +288,8 @@ namespace Intel.Deployment.WindowsInstaller
       else
       {
         var tableTypeName = tableType.Name;
-        if( tableTypeName.EndsWith( striped ) )
-          tableName = tableTypeName.Substring( 0, tableTypeName.Length - striped.Length );
+        if( tableTypeName.EndsWith( tableSuffix ) )
+          tableName = tableTypeName.Substring( 0, tableTypeName.Length - tableSuffix.Length );
         else
           tableName = tableTypeName;
       }

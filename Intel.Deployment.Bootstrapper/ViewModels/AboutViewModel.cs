@@ -119,10 +119,10 @@ namespace Intel.Deployment.Bootstrapper.ViewModels
         {
             BA.Current.DetectComplete += (s, e) =>
             {
-                Version v = Bundle.InstalledVersion;
-                if (v != null)
+                Version installedVersion = Bundle.InstalledVersion;
+                if (installedVersion != null)
                 {
-                    InstalledProductVersion = string.Format(Resource.GenericString_Name_Value, Resource.AboutView_InstalledVersion, v.ToString());
+                    InstalledProductVersion = string.Format(Resource.GenericString_Name_Value, Resource.AboutView_InstalledVersion, installedVersion.ToString());
                 }
                 // Driver scanning starts after detection and runs on its own thread so the UI does
                 // not block; any exception is logged and the list stays empty.
@@ -144,29 +144,29 @@ namespace Intel.Deployment.Bootstrapper.ViewModels
             var driverList = new List<string[]>();
             {
                 // Extract the files
-                using (var tf = TempFolder.Create())
+                using (var tempFolder = TempFolder.Create())
                 {
-                    string tfPath = tf.FullName;
+                    string tempFolderPath = tempFolder.FullName;
                     // The INF files are extracted into a temporary folder that is removed when the
                     // using block ends, so every path is read inside it.
-                    ExtractableBAEngine.ExtractInf(Engine, tf, false);
-                    foreach (string f in System.IO.Directory.GetFiles(tfPath, "*.inf", System.IO.SearchOption.AllDirectories))
+                    ExtractableBAEngine.ExtractInf(Engine, tempFolder, false);
+                    foreach (string infPath in System.IO.Directory.GetFiles(tempFolderPath, "*.inf", System.IO.SearchOption.AllDirectories))
                     {
-                        Intel.Tools.DeviceManager.Driver ds = new Tools.DeviceManager.Driver(f);
-                        string[] e = new String[3];
+                        Intel.Tools.DeviceManager.Driver driver = new Tools.DeviceManager.Driver(infPath);
+                        string[] entry = new String[3];
                         // The displayed name is the path relative to the temp folder; the +1 drops
                         // the separator, so a folder of length 10 and "x\a.inf" after it gives
                         // "x\a.inf".
-                        e[0] = f.Substring(tfPath.Length + 1);
+                        entry[0] = infPath.Substring(tempFolderPath.Length + 1);
                         // A driver with no readable version leaves that field null and is still
                         // listed.
-                        try { e[1] = ds.Version.ToString(); } catch (NullReferenceException) { /* Do nothing */ }
+                        try { entry[1] = driver.Version.ToString(); } catch (NullReferenceException) { /* Do nothing */ }
                         try
                         {
                             // Versions of every matching installed driver are joined with commas,
                             // for example "1.0, 2.0"; when no setup information exists the field
                             // stays null.
-                            e[2] = String.Join(", ", ds.Setup.InstalledDrivers.Select(
+                            entry[2] = String.Join(", ", driver.Setup.InstalledDrivers.Select(
                                     (Intel.Tools.DeviceManager.Driver installedDriver) =>
                                     {
                                         return installedDriver.Version.ToString();
@@ -175,7 +175,7 @@ namespace Intel.Deployment.Bootstrapper.ViewModels
 
                         }
                         catch (NullReferenceException) { /* Do nothing */ }
-                        driverList.Add(e);
+                        driverList.Add(entry);
                     }
                 }
             }
