@@ -619,7 +619,7 @@ namespace Intel.Deployment.Bootstrapper
 
             // Every registry view is searched in enum order. The first non-empty InstallFolder
             // found under SDF or IIF wins.
-            foreach (RegistryAccess.RegistryHiveView registryView in ((RegistryAccess.RegistryHiveView[])Enum.GetValues(typeof(RegistryAccess.RegistryHiveView))).Cast<RegistryAccess.RegistryHiveView>())
+            foreach (RegistryAccess.RegistryHiveView registryView in (RegistryAccess.RegistryHiveView[])Enum.GetValues(typeof(RegistryAccess.RegistryHiveView)))
             {
                 using (RegistryKey baseSubKey = RegistryAccess.OpenBaseKey(RegistryHive.LocalMachine, registryView))
                 {
@@ -1003,8 +1003,6 @@ namespace Intel.Deployment.Bootstrapper
 
         protected override void OnDetectUpdateComplete(DetectUpdateCompleteEventArgs args)
         {
-            string updateLocation = args.UpdateLocation;
-
             base.OnDetectUpdateComplete(args);
         }
         

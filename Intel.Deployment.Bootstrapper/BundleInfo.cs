@@ -571,14 +571,12 @@ namespace Intel.Deployment.Bootstrapper
         public string[] GetStringArrayOrNull(string variableName, char separator = ';')
         {
             // Empty segments are kept, e.g. "a;;b" gives three items.
-            var array = GetStringOrNull(variableName)?.Split(new char[] { separator });
-            return array;
+            return GetStringOrNull(variableName)?.Split(separator);
         }
 
         public string[] GetStringArrayOrEmpty(string variableName, char separator = ';')
         {
-            var array = GetStringArrayOrNull(variableName, separator) ?? new string[] { };
-            return array;
+            return GetStringArrayOrNull(variableName, separator) ?? new string[] { };
         }
 
         /// <summary>
@@ -762,8 +760,7 @@ namespace Intel.Deployment.Bootstrapper
                 variableName += "_" + featureId;
             }
 
-            var result = GetStringArrayOrNull(variableName);
-            return result;
+            return GetStringArrayOrNull(variableName);
         } 
         #endregion
     }

@@ -21,7 +21,7 @@ namespace Intel.Deployment.Bootstrapper
             
             if (handler != null)
             {
-                handler((object) this, args);
+                handler(this, args);
             }
         }
 
@@ -31,7 +31,7 @@ namespace Intel.Deployment.Bootstrapper
             
             if (handler != null)
             {
-                handler((object) this, args);
+                handler(this, args);
             }
         }
 
@@ -41,7 +41,7 @@ namespace Intel.Deployment.Bootstrapper
             
             if (handler != null)
             {
-                handler((object) this, args);
+                handler(this, args);
             }
         }
 

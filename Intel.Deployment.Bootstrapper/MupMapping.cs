@@ -25,12 +25,7 @@ namespace Intel.Deployment.Bootstrapper
             foreach (var variableValue in variableValues)
             {
                 MupMapping mupMapping = MupMapping.FromMupMappingVariable(variableValue);
-                mupMapping.Destination = System.IO.Path.Combine(new string[]
-        {
-          destination.FullName,
-          "production",
-          mupMapping.Destination
-        });
+                mupMapping.Destination = System.IO.Path.Combine(destination.FullName, "production", mupMapping.Destination);
                 mupMappings.Add(mupMapping);
             }
             return mupMappings;
@@ -48,11 +43,8 @@ namespace Intel.Deployment.Bootstrapper
             {
                 mupMapping = new MupMapping();
                 string[] fields = (
-                    from field in variableValue.Split(new char[]
-          {
-            ';'
-          })
-                    select field.Trim()).ToArray<string>();
+                    from field in variableValue.Split(';')
+                    select field.Trim()).ToArray();
 
                 // This fires for too many fields as well as too few, so a stray ';' rejects the
                 // entry.

@@ -185,7 +185,7 @@ namespace Intel.Deployment.Bootstrapper
             // before the check.
             if (obj is KeyValuePair<string, Feature>)
             {
-                Feature feature = (Feature)(((KeyValuePair<string, Feature>)obj).Value);
+                Feature feature = ((KeyValuePair<string, Feature>)obj).Value;
                 return (feature != null && !String.IsNullOrWhiteSpace(feature.DisplayName));
             }
             return false;

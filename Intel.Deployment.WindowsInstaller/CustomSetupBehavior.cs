@@ -52,12 +52,12 @@ namespace Intel.Deployment.WindowsInstaller
                    Convert.ToUInt64(Vital)              |
                    Convert.ToUInt64(InstallSequence)    << 4 |
                    Convert.ToUInt64(UninstallSequence)  << 12 |
-                   _Enum.Normalize((Enum)InstallAction)  |
-                   _Enum.Normalize((Enum)UninstallAction)|
-                   _Enum.Normalize((Enum)UpgradeInstallAction)|
-                   _Enum.Normalize((Enum)UpgradeUninstallAction)|
-                   _Enum.Normalize((Enum)RepairAction)   |
-                   _Enum.Normalize((Enum)Reporting)      ;
+                   _Enum.Normalize(InstallAction)  |
+                   _Enum.Normalize(UninstallAction)|
+                   _Enum.Normalize(UpgradeInstallAction)|
+                   _Enum.Normalize(UpgradeUninstallAction)|
+                   _Enum.Normalize(RepairAction)   |
+                   _Enum.Normalize(Reporting)      ;
         }
 
         public string ToRecordField()

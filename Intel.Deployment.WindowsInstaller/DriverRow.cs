@@ -401,7 +401,6 @@ namespace Intel.Deployment.WindowsInstaller {
         private bool GetIsUninstallRequested() {
             var executionContext = CustomActionProperties.GetExecutionContext(Context.Session);
             var action = CustomActionProperties.GetAction(executionContext);
-            var sequence = CustomActionProperties.GetSequence(executionContext);
 
             if (action == ExecutionContext.Uninstall || action == ExecutionContext.Modify) {
                 if (CustomSetupBehavior.UninstallAction == UninstallActionBehavior.Uninstall) {

@@ -11,7 +11,7 @@ namespace Intel.Deployment.WindowsInstaller
     /// below when the row is read.
     /// </summary>
     [DataContract]
-    [MsiDatabaseRow(new string[1] { "File" })]
+    [MsiDatabaseRow("File")]
     public class FileRow : MsiDatabaseRow<FileRow>
     {
         private string _FileName;
@@ -41,7 +41,7 @@ namespace Intel.Deployment.WindowsInstaller
 
         // Built from the cabinet's extraction folder, the file Id and the file name, so files with
         // equal names stay apart; it is cached and needs Media to resolve.
-        public string ExtractPath => _ExtractPath ?? (_ExtractPath = _Path.Combine(new string[] { Media.MediaCabinet.ExtractedContentsFullPath, Id, FileName }));
+        public string ExtractPath => _ExtractPath ?? (_ExtractPath = _Path.Combine(Media.MediaCabinet.ExtractedContentsFullPath, Id, FileName));
 
         [DataMember]
         public string TargetPath

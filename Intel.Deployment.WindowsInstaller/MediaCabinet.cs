@@ -144,17 +144,17 @@ namespace Intel.Deployment.WindowsInstaller
 
         public void ExtractFiles()
         {
-            ExtractFiles((IEnumerable<FileRow>)null, (EventHandler<ArchiveProgressEventArgs>)null);
+            ExtractFiles(null, null);
         }
 
         public void ExtractFiles(IEnumerable<FileRow> fileRows)
         {
-            ExtractFiles(fileRows, (EventHandler<ArchiveProgressEventArgs>)null);
+            ExtractFiles(fileRows, null);
         }
 
         public void ExtractFiles(EventHandler<ArchiveProgressEventArgs> progressHandler)
         {
-            ExtractFiles((IEnumerable<FileRow>)null, progressHandler);
+            ExtractFiles(null, progressHandler);
         }
 
         public void ExtractFiles(IEnumerable<FileRow> fileRows, EventHandler<ArchiveProgressEventArgs> progressHandler)
@@ -166,7 +166,7 @@ namespace Intel.Deployment.WindowsInstaller
             LogFileExtraction(fileRows);
             // File ids serve as names inside the cabinet and each is written to its row's extract
             // path, in matching order.
-            CabinetInfo.UnpackFiles(fileRows.Select(fileRow => fileRow.Id).ToList(), (string)null, fileRows.Select(fileRow => fileRow.ExtractPath).ToList(), progressHandler);
+            CabinetInfo.UnpackFiles(fileRows.Select(fileRow => fileRow.Id).ToList(), null, fileRows.Select(fileRow => fileRow.ExtractPath).ToList(), progressHandler);
         }
 
         private void LogFileExtraction(IEnumerable<FileRow> fileRows)

@@ -7,7 +7,7 @@ namespace Intel.Deployment.WindowsInstaller
     /// <summary>
     /// Row of the Media table, keyed by DiskId.
     /// </summary>
-    [MsiDatabaseRow(new string[1] { "DiskId" })]
+    [MsiDatabaseRow("DiskId")]
     public class MediaRow : MsiDatabaseRow<MediaRow>, IDisposable
     {
         private List<FileRow> _Files = null;

@@ -26,7 +26,7 @@ namespace Intel.Deployment.Bootstrapper.ViewModels
                 ProgressCount = 0;
                 // Total is float so the ratio below is not integer-divided; with zero packages
                 // this is 0 and progress becomes NaN or infinity.
-                ProgressTotal = (float)(Engine.PackageCount * 2);
+                ProgressTotal = Engine.PackageCount * 2;
                 // Spreads half a second over all steps, e.g. 5 packages gives 10 steps and 50 ms
                 // each.
                 ArtificialDelayPerPackage = (int)(ArtificialDelayInMilliseconds / ProgressTotal);

@@ -30,8 +30,7 @@ namespace Intel.Deployment.Bootstrapper.ViewModels
 
         protected virtual void OnErrorCodeChanged(int errorCode)
         {
-            string message = GetErrorMessage(errorCode);
-            Message = message;
+            Message = GetErrorMessage(errorCode);
         }
 
         protected virtual string GetErrorMessage(int errorCode)

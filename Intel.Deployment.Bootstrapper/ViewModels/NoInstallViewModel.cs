@@ -40,14 +40,13 @@ namespace Intel.Deployment.Bootstrapper.ViewModels
         }
 
         /// <summary>
-        /// The no-install window is closed before the wizard itself; the cast assumes NoInstallView
-        /// is a Window.
+        /// The no-install window is closed before the wizard itself.
         /// </summary>
         protected virtual void DoNoInstallCloseCommand()
         {
             if (this.Wizard != null)
             {
-                ((Window)this.Wizard.NoInstallView).Close();
+                this.Wizard.NoInstallView.Close();
                 this.Wizard.Close();
             }
         }
