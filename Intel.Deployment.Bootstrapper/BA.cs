@@ -116,11 +116,11 @@ namespace Intel.Deployment.Bootstrapper
                     1602,
                     DefaultSetupErrorCode,
                     1639,
-                    1641,
+                    Win32Error.RebootInitiated,
                     3010,
-                    20002,
-                    20004,
-                    20005
+                    SDPError.InvalidOperatingSystem,
+                    SDPError.NoDeviceMatch,
+                    SDPError.DowngradeRefused
                 });
                 }
         }
@@ -248,7 +248,7 @@ namespace Intel.Deployment.Bootstrapper
                 {
                     // A later success status in OnApplyComplete cannot clear this value, so once
                     // an HTTP error occurs the process exits with 20011.
-                    OverrideError = 20011;
+                    OverrideError = SDPError.NetworkError;
 
                     Log.WriteException(" Translating HTTP error to {0}.", OverrideError);
                 }
@@ -384,7 +384,7 @@ namespace Intel.Deployment.Bootstrapper
                 {
                     // OnShutdown turns a Result of 1641 into an engine restart, so this value
                     // actually triggers the reboot, not just a report of it.
-                    Result = 1641;
+                    Result = Win32Error.RebootInitiated;
                 }
                 else
                 {
@@ -764,7 +764,7 @@ namespace Intel.Deployment.Bootstrapper
 
             if (!Engine.EvaluateCondition(condition))
             {
-                IndicateError(20002);
+                IndicateError(SDPError.InvalidOperatingSystem);
 
                 return false;
             }
@@ -1491,7 +1491,7 @@ namespace Intel.Deployment.Bootstrapper
             {
                 Log.WriteException("Downgrade detected in non-interactive mode, and is not forced.");
             
-                this.IndicateError(20005);
+                this.IndicateError(SDPError.DowngradeRefused);
             }
         }
         #endregion
@@ -2142,7 +2142,7 @@ namespace Intel.Deployment.Bootstrapper
             {
                 args.Result = BootstrapperResult.None;
             }
-            else if (Result == 1641)
+            else if (Result == Win32Error.RebootInitiated)
             {
                 args.Result = BootstrapperResult.Restart;
             }

@@ -25,7 +25,7 @@ namespace Intel.Deployment.Bootstrapper
         /// <summary>
         /// Completion status for any other failure; the exception is logged, not rethrown.
         /// </summary>
-        private const int ERROR_EXCEPTION = 20007;
+        private const int ERROR_EXCEPTION = SDPError.Extract;
 
         /// <summary>
         /// Shared by every extract call and overwritten by each, so two extractions running at once

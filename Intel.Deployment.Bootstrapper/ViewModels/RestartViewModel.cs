@@ -1,3 +1,4 @@
+using System;
 using System.Windows;
 using System.Windows.Input;
 
@@ -24,7 +25,7 @@ namespace Intel.Deployment.Bootstrapper.ViewModels
         /// </summary>
         private void DoRestartInitiated()
         {
-            BA.Current.Result = 1641; // ERROR_SUCCESS_REBOOT_INITIATED
+            BA.Current.Result = Win32Error.RebootInitiated;
             this.Wizard.Close();
         }
 
