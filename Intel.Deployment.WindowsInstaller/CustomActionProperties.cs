@@ -16,7 +16,7 @@ namespace Intel.Deployment.WindowsInstaller
     /// </summary>
     public static class CustomActionProperties
     {
-        // DO NOT CHANGE THESE PROPERTY NAMES.  THEY MAY BE REFERENCED BY ANY NUMBER OF PACABACKAGE PROPERTY FILES AND CUSTOM ACTION DLLs.
+        // DO NOT CHANGE THESE PROPERTY NAMES.  THEY MAY BE REFERENCED BY ANY NUMBER OF PACKAGE PROPERTY FILES AND CUSTOM ACTION DLLs.
         public const string DriverSourcePropertyName = "SDP_DRIVERSOURCE";
         public const string CatalogSourcePropertyName = "SDP_DRIVERSIG";
         public const string DriverInstallationSuppressionPropertyName = "SDP_SUPPRESSDRIVERINSTALLATION";
